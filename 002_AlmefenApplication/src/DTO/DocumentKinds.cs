@@ -1,0 +1,12 @@
+namespace Almefen.Application.DTO
+{
+    public static class DocumentKinds
+    {
+        /// <summary>
+        /// Purchase kinds are the contiguous enum range from PurchaseQuote to PurchaseCredit, so
+        /// values added inside that range count as purchases.
+        /// </summary>
+        public static bool IsPurchase(SalesKind kind) =>
+            kind >= SalesKind.PurchaseQuote && kind <= SalesKind.PurchaseCredit;
+    }
+}

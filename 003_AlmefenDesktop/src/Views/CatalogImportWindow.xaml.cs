@@ -1,0 +1,22 @@
+using System.ComponentModel;
+using System.Windows;
+using Almefen.Desktop.ViewModels;
+
+namespace Almefen.Desktop.Views
+{
+    public partial class CatalogImportWindow : Window
+    {
+        public CatalogImportWindow()
+        {
+            InitializeComponent();
+            // Closing is refused while an import is busy, so the window cannot disappear
+            // mid-import. The close button goes through the same check.
+            Closing += delegate(object sender, CancelEventArgs e)
+            {
+                if (DataContext is CatalogImportViewModel value && value.IsBusy) e.Cancel = true;
+            };
+        }
+
+        private void CloseWindow(object sender, RoutedEventArgs args) { Close(); }
+    }
+}
