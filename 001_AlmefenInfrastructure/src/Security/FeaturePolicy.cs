@@ -34,10 +34,10 @@ namespace Almefen.Infrastructure.Security
     // register or a second open session demands the feature.
     if(method=="OpenSession"&&!features.IsEnabled(Feature.MultiCashSessionManagement))using(var c=factory.Open(true))if((long)args[1]!=Convert.ToInt64(CatalogSql.Scalar(c,null,"SELECT Id FROM CashRegister WHERE IsArchived=0 ORDER BY Id LIMIT 1"))||(decimal)args[3]!=0||Convert.ToInt64(CatalogSql.Scalar(c,null,"SELECT COUNT(*) FROM CashSession WHERE CashRegisterId=@p0 AND ClosedAt IS NULL",(long)args[1]))>0)Demand(features,Feature.MultiCashSessionManagement);
     if(method=="CloseSession"&&!features.IsEnabled(Feature.MultiCashSessionManagement))using(var c=factory.Open(true))if(Convert.ToString(CatalogSql.Scalar(c,null,"SELECT Notes FROM CashSession WHERE Id=@p0",args[1])).StartsWith("Almefen:SimpleCash",StringComparison.Ordinal))Demand(features,Feature.MultiCashSessionManagement);
-    // Price-level lookups and archived rows are never gated. A new row (Id 0) demands the feature
+    // Payment-method lookups and archived rows are never gated. A new row (Id 0) demands the feature
     // only when another active row exists in its table. So the first expense category is free and
     // the second is not, while edits to existing rows pass.
-    if(method=="SaveLookup"){var kind=(FinanceLookupKind)args[0];var row=(FinanceLookup)args[1];var feature=kind==FinanceLookupKind.ExpenseCategory?Feature.ExpenseCategoryManagement:Feature.MultiCashSessionManagement;if(kind!=FinanceLookupKind.PriceLevel&&!row.IsArchived&&!features.IsEnabled(feature))using(var c=factory.Open(true)){var table=kind==FinanceLookupKind.ExpenseCategory?"ExpenseCategory":"CashRegister"; if(Convert.ToInt64(CatalogSql.Scalar(c,null,"SELECT COUNT(*) FROM "+table+" WHERE IsArchived=0 AND Id<>@p0",row.Id))>0&&row.Id==0)Demand(features,feature);}}
+    if(method=="SaveLookup"){var kind=(FinanceLookupKind)args[0];var row=(FinanceLookup)args[1];var feature=kind==FinanceLookupKind.ExpenseCategory?Feature.ExpenseCategoryManagement:Feature.MultiCashSessionManagement;if(kind!=FinanceLookupKind.PaymentMethod&&!row.IsArchived&&!features.IsEnabled(feature))using(var c=factory.Open(true)){var table=kind==FinanceLookupKind.ExpenseCategory?"ExpenseCategory":"CashRegister"; if(Convert.ToInt64(CatalogSql.Scalar(c,null,"SELECT COUNT(*) FROM "+table+" WHERE IsArchived=0 AND Id<>@p0",row.Id))>0&&row.Id==0)Demand(features,feature);}}
     // Runs for every finance method. A request with one allocation of 100 against an amount of 100
     // passes, while allocations of 60 and 40 demand the feature.
     foreach(var request in args.OfType<PaymentRequest>())if(request.Allocations.Count!=1||request.Allocations.Sum(p=>p.Amount)!=request.Amount)Demand(features,Feature.MultiCashSessionManagement);
@@ -57,12 +57,12 @@ namespace Almefen.Infrastructure.Security
    }
    if(contract==typeof(ISalesRepository))
    {
-    if(method=="NewDraft"&&(SalesKind)args[0]==SalesKind.OrderListOutput)Demand(features,Feature.OrderListOutput);
+    if(method=="NewDraft"&&(SalesKind)args[0]==SalesKind.PurchaseOrder)Demand(features,Feature.PurchaseOrders);
     // A conversion checks its warehouse only when it differs from the source document's warehouse.
-    foreach(var c in args.OfType<SalesConversion>()){if(c.TargetKind==SalesKind.OrderListOutput)Demand(features,Feature.OrderListOutput); var source=((ISalesRepository)target).Get(c.SourceKind,c.SourceId); if(c.WarehouseId.HasValue&&c.WarehouseId!=source.WarehouseId)CheckWarehouse(features,factory,c.WarehouseId.Value);}
+    foreach(var c in args.OfType<SalesConversion>()){if(c.TargetKind==SalesKind.PurchaseOrder)Demand(features,Feature.PurchaseOrders); var source=((ISalesRepository)target).Get(c.SourceKind,c.SourceId); if(c.WarehouseId.HasValue&&c.WarehouseId!=source.WarehouseId)CheckWarehouse(features,factory,c.WarehouseId.Value);}
     // The warehouse is checked only for new documents or when it changes, so existing documents
     // keep whatever warehouse they already had.
-    foreach(var d in args.OfType<SalesDocument>()){var before=d.Id>0?((ISalesRepository)target).Get(d.Kind,d.Id):null; if(before==null&&d.Kind==SalesKind.OrderListOutput)Demand(features,Feature.OrderListOutput); if(d.WarehouseId.HasValue&&(before==null||before.WarehouseId!=d.WarehouseId))CheckWarehouse(features,factory,d.WarehouseId.Value);}
+    foreach(var d in args.OfType<SalesDocument>()){var before=d.Id>0?((ISalesRepository)target).Get(d.Kind,d.Id):null; if(before==null&&d.Kind==SalesKind.PurchaseOrder)Demand(features,Feature.PurchaseOrders); if(d.WarehouseId.HasValue&&(before==null||before.WarehouseId!=d.WarehouseId))CheckWarehouse(features,factory,d.WarehouseId.Value);}
    }
   }
   /// <summary>

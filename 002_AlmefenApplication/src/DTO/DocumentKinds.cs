@@ -3,10 +3,10 @@ namespace Almefen.Application.DTO
     public static class DocumentKinds
     {
         /// <summary>
-        /// Purchase kinds are the contiguous enum range from PurchaseQuote to PurchaseCredit, so
+        /// Purchase kinds are the contiguous enum range from PurchaseOrder to PurchaseReturn, so
         /// values added inside that range count as purchases.
         /// </summary>
         public static bool IsPurchase(SalesKind kind) =>
-            kind >= SalesKind.PurchaseQuote && kind <= SalesKind.PurchaseCredit;
+            kind >= SalesKind.PurchaseOrder && kind <= SalesKind.PurchaseReturn;
     }
 }

@@ -164,4 +164,21 @@ namespace Almefen.Application.DTO
         public long? AttachmentId { get; set; }
         public string AttachmentName { get; set; }
     }
+
+    public sealed class ExpenseRequest
+    {
+        public string OperationKey { get; set; }
+        public long UserId { get; set; }
+        public long CategoryId { get; set; }
+        public long MethodId { get; set; }
+        public long? CashSessionId { get; set; }
+        public System.DateTime Date { get; set; }
+        public decimal Amount { get; set; }
+        public string Reference { get; set; }
+        public string Description { get; set; }
+        /// <summary>
+        /// An optional file copied under the workspace assets and linked to the expense.
+        /// </summary>
+        public string AttachmentPath { get; set; }
+    }
 }

@@ -21,4 +21,17 @@ namespace Almefen.Application.DTO
         /// </summary>
         public IReadOnlyList<CashSessionRecord> OpenSessions { get; set; }
     }
+
+    /// <summary>
+    /// One payment method, cash register or expense category; expense categories have no code.
+    /// </summary>
+    public sealed class FinanceLookup
+    {
+        public long Id { get; set; }
+        public long Revision { get; set; }
+        public string Code { get; set; }
+        public string Name { get; set; }
+        public bool AffectsCashRegister { get; set; }
+        public bool IsArchived { get; set; }
+    }
 }

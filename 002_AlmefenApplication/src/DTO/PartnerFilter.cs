@@ -8,4 +8,15 @@ namespace Almefen.Application.DTO
         /// </summary>
         public bool IncludeArchived { get; set; }
     }
+
+    public sealed class PartnerHistoryEntry
+    {
+        public long Id { get; set; }
+        public string DocumentType { get; set; }
+        public string Number { get; set; }
+        public System.DateTime Date { get; set; }
+        public string State { get; set; }
+        public decimal Amount { get; set; }
+        public string Currency { get; set; }
+    }
 }

@@ -29,4 +29,14 @@ namespace Almefen.Application.DTO
         public decimal ClosingBalance { get; set; }
         public Page<StatementEntry> Entries { get; set; }
     }
+
+    public sealed class StatementEntry
+    {
+        public long Id { get; set; }
+        public string Type { get; set; }
+        public string Reference { get; set; }
+        public System.DateTime Date { get; set; }
+        public decimal Amount { get; set; }
+        public decimal Balance { get; set; }
+    }
 }

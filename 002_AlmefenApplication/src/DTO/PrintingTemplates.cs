@@ -11,7 +11,7 @@ namespace Almefen.Application.DTO
         public bool IsStandard => Id != null && Id.StartsWith("standard-", System.StringComparison.Ordinal);
         public string Id { get; set; } = "standard-A4";
         public string Name { get; set; } = "A4";
-        public Domain.Entities.PrintPaper Paper { get; set; }
+        public PrintPaper Paper { get; set; }
         public double MarginMm { get; set; } = 10;
         public double FontSize { get; set; } = 11;
         public string Accent { get; set; } = "#1C2B42";
@@ -20,10 +20,10 @@ namespace Almefen.Application.DTO
         public bool ShowLogo { get; set; } = true;
         public bool ShowReference { get; set; } = true;
         /// <summary>
-        /// One standard template per PrintPaper value; papers from A6 upward in enum order get 3 mm
+        /// One standard template per PrintPaper value; papers from Ticket80 upward in enum order get 3 mm
         /// margins and font size 10, the rest 10 mm and 11.
         /// </summary>
-        public static IReadOnlyList<PrintTemplate> Standards => System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Cast<Domain.Entities.PrintPaper>(System.Enum.GetValues(typeof(Domain.Entities.PrintPaper))), p => new PrintTemplate { Id = "standard-" + p, Name = p.ToString(), Paper = p, MarginMm = p >= Domain.Entities.PrintPaper.A6 ? 3 : 10, FontSize = p >= Domain.Entities.PrintPaper.A6 ? 10 : 11 }));
+        public static IReadOnlyList<PrintTemplate> Standards => System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Cast<PrintPaper>(System.Enum.GetValues(typeof(PrintPaper))), p => new PrintTemplate { Id = "standard-" + p, Name = p.ToString(), Paper = p, MarginMm = p >= PrintPaper.Ticket80 ? 3 : 10, FontSize = p >= PrintPaper.Ticket80 ? 10 : 11 }));
     }
 
     public sealed class PrintingSettings

@@ -186,4 +186,31 @@ namespace Almefen.Application.DTO
         public string Reference { get; set; }
         public string Unit { get; set; }
     }
+
+    public sealed class SalesLine
+    {
+        public long Id { get; set; }
+        public int Position { get; set; }
+        public long ProductVariantId { get; set; }
+        public long UnitId { get; set; }
+        public decimal Quantity { get; set; }
+        public decimal BaseQuantity { get; set; }
+        public long? LotId { get; set; }
+        public long? SerialNumberId { get; set; }
+        public string ReferenceSnapshot { get; set; }
+        public string DesignationSnapshot { get; set; }
+        public decimal UnitPrice { get; set; }
+        public decimal UnitCost { get; set; }
+        public decimal DiscountRate { get; set; }
+        public decimal TaxRate { get; set; }
+        public decimal Subtotal { get; set; }
+        public decimal Discount { get; set; }
+        public decimal Tax { get; set; }
+        public decimal Total { get; set; }
+        /// <summary>
+        /// Freight shares are stored for purchase kinds only.
+        /// </summary>
+        public decimal AllocatedFreight { get; set; }
+        public decimal AllocatedFreightTax { get; set; }
+    }
 }

@@ -96,6 +96,7 @@ public sealed class Barcode : Entity { public long ProductVariantId { get; set; 
 /// </summary>
 public sealed class ProductPrice : Entity { public long ProductVariantId { get; set; } public long UnitId { get; set; } public string PriceLevel { get; set; } public decimal Price { get; set; } public DateTime ValidFrom { get; set; } public DateTime? ValidUntil { get; set; } }
 public sealed class ProductImage : Entity { public long ProductId { get; set; } public string RelativePath { get; set; } public bool IsMain { get; set; } }
+public sealed class Warehouse : Entity { public string Code { get; set; } public string Name { get; set; } public string Address { get; set; } public bool IsDefault { get; set; } public bool IsArchived { get; set; } }
 public sealed class Lot : Entity { public long ProductVariantId { get; set; } public string Number { get; set; } public DateTime? ManufacturedOn { get; set; } public DateTime? ExpiresOn { get; set; } public string Notes { get; set; } }
 /// <summary>
 /// LotId is optional, so a serial number may exist without a lot.

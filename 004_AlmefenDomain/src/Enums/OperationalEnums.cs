@@ -7,8 +7,8 @@ namespace Almefen.Domain.Enums
     public enum StockMovementType { Purchase = 1, Sale = 2, ReturnIn = 3, ReturnOut = 4, TransferIn = 5, TransferOut = 6, InventoryAdjustment = 7, ManualAdjustment = 8 }
     public enum DocumentState { Draft = 0, Validated = 1, Cancelled = 2 }
     /// <summary>
-    /// Only MultiWarehouse is set explicitly; the rest follow on in order, so inserting an entry
+    /// Only MultipleWarehouses is set explicitly; the rest follow on in order, so inserting an entry
     /// shifts every later value.
     /// </summary>
-    public enum Feature { MultiWarehouse = 1, SerialNumbers, Lots, Variants, Packaging, AdvancedPurchases, AdvancedReports, MultiUser, AdvancedPos, AdvancedInventory, AutomaticBackup, BulkImport, ManagementExport, AdvancedAudit, AdvancedCash, AdvancedExpenses, CustomPrinting, Accounting, HumanResources, MultiCompany, SharedAgenda }
+    public enum Feature { MultipleWarehouses = 1, SerialNumberTracking, LotTracking, Variants, Packaging, PurchaseOrders, AdvancedReports, MultipleUsers, PosOperation, AdvancedInventory, BackupAutomatic, PortableCatalogExchange, ExportData, AuditTrail, MultiCashSessionManagement, ExpenseCategoryManagement, PrintingCustomize, Accounting, HumanResources, Multicompany, SharedAgenda, AccountingIntegration, ExportDeclarations, MinimumStockTracking, Organization, Pos, SimpleCash, StockBatches, StockTransfers }
 }
