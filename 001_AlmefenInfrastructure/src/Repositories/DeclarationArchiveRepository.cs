@@ -9,7 +9,6 @@
  */
 using Newtonsoft.Json;
 using Almefen.Application.DTO;
-using Almefen.Infrastructure.Catalogs;
 using Almefen.Infrastructure.Security;
 using Almefen.Infrastructure.SQLite;
 using System;

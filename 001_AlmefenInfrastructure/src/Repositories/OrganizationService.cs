@@ -23,7 +23,6 @@ using Almefen.Application.Contracts;
 using Almefen.Application.DTO;
 using Almefen.Domain.Entities;
 using Almefen.Domain.Enums;
-using Almefen.Domain.Services;
 using Almefen.Infrastructure.Files;
 using Almefen.Infrastructure.SQLite;
 using Almefen.Infrastructure.Reports;

@@ -104,35 +104,35 @@ public sealed class ReportRepository : IReportRepository
                 definition.CurrencySql = $"SELECT Currency,CurrencyDecimals FROM ({sales}) UNION ALL {CurrencyExpenses()}";
                 definition.Basis = "ReportBasisProfit";
                 break;
-            case ReportKind.Products:
+            case ReportKind.ByProduct:
             case ReportKind.BestSellers:
-                // Products and BestSellers share this SQL and both sort by Net descending.
+                // ByProduct and BestSellers share this SQL and both sort by Net descending.
                 // Grouping is by variant and unit, and MIN picks one reference and name among
                 // possibly differing line snapshots.
                 definition = D($"SELECT MIN(Reference) AS Reference,MIN(Name) AS Name,Unit,SUM(Quantity) AS Quantity,SUM(Net) AS Net,SUM(Cost) AS Cost,SUM(Net-Cost) AS Margin FROM ({lines}) GROUP BY ProductVariantId,Unit", "Net DESC,Reference,Name,Unit", Text("Reference"), Text("Name"), Text("Unit"), Quantity("Quantity"), Money("Net"), Money("Cost"), Money("Margin"));
                 definition.CurrencySql = sales;
                 definition.Basis = "ReportBasisMargin";
                 break;
-            case ReportKind.Categories:
+            case ReportKind.ByCategory:
                 // Products without a category have a NULL CategoryId and the name '', and GROUP BY
                 // places all of them in one row.
                 definition = D($"SELECT Category AS Name,SUM(Net) AS Net,SUM(Cost) AS Cost,SUM(Net-Cost) AS Margin FROM ({lines}) GROUP BY CategoryId,Category", "Net DESC,Name", Text("Name"), Money("Net"), Money("Cost"), Money("Margin"));
                 definition.CurrencySql = sales;
                 definition.Basis = "ReportBasisCategory";
                 break;
-            case ReportKind.CustomerBalances:
+            case ReportKind.ByCustomer:
                 // Totals documents per customer within the period, not outstanding debt. A NULL
                 // PartyId becomes key 0, and MAX picks one name among the party snapshots.
                 definition = D($"SELECT COALESCE(PartyId,0) AS _Key,COALESCE(MAX(Party),'') AS Name,SUM(Net) AS Net,SUM(Tax) AS Tax,SUM(Total) AS Total FROM ({lines}) GROUP BY PartyId", "Total DESC,Name,_Key", Text("Name"), Money("Net"), Money("Tax"), Money("Total"));
                 definition.CurrencySql = sales;
                 break;
-            case ReportKind.SellerPerformance:
+            case ReportKind.BySeller:
                 // The inner join with User leaves out lines whose UserId has no User row.
                 definition = D($"SELECT s.UserId AS _Key,u.DisplayName AS Name,SUM(s.Net) AS Net,SUM(s.Tax) AS Tax,SUM(s.Total) AS Total FROM ({lines}) s JOIN User u ON u.Id=s.UserId GROUP BY s.UserId,u.DisplayName", "Total DESC,Name,_Key", Text("Name"), Money("Net"), Money("Tax"), Money("Total"));
                 definition.CurrencySql = sales;
                 definition.Basis = "ReportBasisSeller";
                 break;
-            case ReportKind.SlowProducts:
+            case ReportKind.SlowSellers:
                 // Starts from every non-archived variant and left-joins period sales, so unsold
                 // variants appear with zero. The ascending Net order lists the weakest sellers
                 // first.
@@ -140,33 +140,33 @@ public sealed class ReportRepository : IReportRepository
                 definition.CurrencySql = sales;
                 definition.Basis = "ReportBasisSlow";
                 break;
-            case ReportKind.CurrentStock:
-            case ReportKind.CurrentValuation:
-            case ReportKind.OutOfStock:
-            case ReportKind.LowStock:
+            case ReportKind.Stock:
+            case ReportKind.StockValue:
+            case ReportKind.StockOut:
+            case ReportKind.StockMinimum:
             {
                 // Filters the aggregated stock rows. Quantity and Minimum are both micros, so they
                 // compare directly.
-                string condition = kind == ReportKind.LowStock ? " WHERE Quantity<Minimum" : kind == ReportKind.OutOfStock ? " WHERE Quantity<=0" : "";
+                string condition = kind == ReportKind.StockMinimum ? " WHERE Quantity<Minimum" : kind == ReportKind.StockOut ? " WHERE Quantity<=0" : "";
                 // Shows current stock with no date filter. Value uses @scale, the company's
                 // decimals.
                 definition = D($"SELECT * FROM ({StockRows}){condition}", "Reference,Warehouse,Id", Text("Reference"), Text("Name"), Text("Category"), Text("Warehouse"), Text("Unit"), Quantity("Quantity"), Quantity("Minimum"), Money("Value"));
                 definition.Basis = "ReportBasisCurrentStock";
                 return definition;
             }
-            case ReportKind.Movements:
+            case ReportKind.StockMovements:
                 // Uses the half-open UTC window from Command rather than the date strings. The
                 // display keeps the first 19 characters of OccurredAt and appends ' UTC'.
                 definition = D("SELECT m.Id,substr(m.OccurredAt,1,19)||' UTC' AS Date,v.Reference,v.Designation AS Name,w.Name AS Warehouse,u.Code AS Unit,m.Type AS Kind,m.QuantityMicros AS Quantity,COALESCE(m.Reason,'') AS Reason FROM StockMovement m JOIN ProductVariant v ON v.Id=m.ProductVariantId JOIN Product p ON p.Id=v.ProductId JOIN Unit u ON u.Id=p.UnitId JOIN Warehouse w ON w.Id=m.WarehouseId WHERE m.OccurredAt>=@utcFrom AND m.OccurredAt<@utcUntil", "Date,Id", Text("Date"), Text("Reference"), Text("Name"), Text("Warehouse"), Text("Unit"), Text("Kind"), Quantity("Quantity"), Text("Reason"));
                 definition.Basis = "ReportBasisMovements";
                 return definition;
-            case ReportKind.OpenDebts:
-            case ReportKind.SupplierBalances:
+            case ReportKind.Receivables:
+            case ReportKind.Payables:
             {
                 // Lists the current open documents from the balance source: only rows whose
                 // remaining amount is not zero, with no period filter. Net is the total minus
                 // credits.
-                string balance = kind == ReportKind.SupplierBalances ? "SupplierInvoiceBalance" : "CustomerInvoiceBalance";
+                string balance = kind == ReportKind.Payables ? "SupplierInvoiceBalance" : "CustomerInvoiceBalance";
                 definition = D($"SELECT Id,DocumentDate AS Date,Number AS Reference,COALESCE(json_extract(PartySnapshot,'$.Name'),'') AS Name,DueDate AS Due,TotalMinor-CreditMinor AS Net,PaidMinor AS Paid,RemainingMinor AS Remaining FROM {balance} WHERE RemainingMinor<>0", "Date,Reference,Id", Text("Date"), Text("Reference"), Text("Name"), Text("Due"), Money("Net"), Money("Paid"), Money("Remaining"));
                 definition.CurrencySql = $"SELECT Currency,CurrencyDecimals FROM {balance}";
                 definition.Basis = "ReportBasisCurrentDebt";
@@ -194,7 +194,7 @@ public sealed class ReportRepository : IReportRepository
                 definition.CurrencySql = "SELECT s.Currency,s.CurrencyDecimals FROM CashMovement m JOIN CashSession s ON s.Id=m.CashSessionId WHERE m.OccurredAt>=@utcFrom AND m.OccurredAt<@utcUntil";
                 definition.Basis = "ReportBasisCash";
                 break;
-            case ReportKind.VatReconciliation:
+            case ReportKind.Tax:
                 // Output tax from sales lines and input tax from purchase lines, each grouped by
                 // tax rate in micros.
                 definition = D($"SELECT 'ReportMeasure_OutputTax' AS Name,Rate AS Rate,SUM(Net) AS Net,SUM(Tax) AS Tax FROM ({lines}) GROUP BY Rate UNION ALL SELECT 'ReportMeasure_InputTax',Rate,SUM(Net),SUM(Tax) FROM ({purchaseLines}) GROUP BY Rate", "Name,Rate", Text("Name"), Quantity("Rate"), Money("Net"), Money("Tax"));

@@ -50,7 +50,7 @@ namespace Almefen.Infrastructure.Repositories
             bool purchase = DocumentKinds.IsPurchase(kind);
             if (name == "CustomerId") return !purchase;
             if (new[] { "SupplierId", "SupplierReference", "FreightSubtotal", "FreightTaxRate", "FreightTax", "AllocatedFreight", "AllocatedFreightTax" }.Contains(name)) return purchase;
-            if (name == "ImplicitReceiptId") return kind == SalesKind.PurchaseInvoice;
+            if (name == "ImplicitReceiptId") return kind == SalesKind.SupplierInvoice;
             return name != "IsImplicitReceipt" || kind == SalesKind.PurchaseReturn;
         }
         private static string Column(PropertyInfo p)

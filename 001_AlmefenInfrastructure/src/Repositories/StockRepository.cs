@@ -169,7 +169,7 @@ namespace Almefen.Infrastructure.Repositories
                     // serial rules still apply and can abort the validation. Keys take the form
                     // operationKey-lineId, which keeps them distinct per line.
                     if(delta!=0)Append(c,t,new StockMovement{UserId=userId,ProductVariantId=line.ProductVariantId,WarehouseId=session.WarehouseId,LotId=line.LotId,
-                        SerialNumberId=line.SerialNumberId,Quantity=delta,UnitCost=line.UnitCost,Type=StockMovementType.Count,InventoryLineId=line.Id,
+                        SerialNumberId=line.SerialNumberId,Quantity=delta,UnitCost=line.UnitCost,Type=StockMovementType.InventoryAdjustment,InventoryLineId=line.Id,
                         OperationKey=operationKey+"-"+line.Id,Reason=session.Number+" · inventaire"});
                 }
                 // The session only becomes Validated after every correction has been appended.
@@ -555,7 +555,7 @@ namespace Almefen.Infrastructure.Repositories
                 // Each line becomes its own Adjustment movement, keyed OperationKey-index. The
                 // operation's result is the id of the first movement, which Write has set by this
                 // point.
-                long result=0;for(var i=0;i<draft.Lines.Count;i++){var m=Prepare(c,t,draft.Lines[i],draft.WarehouseId,draft.UserId,false);m.Type=StockMovementType.Adjustment;m.OperationKey=draft.OperationKey+"-"+i;m.Reason=draft.Reason.Trim();Append(c,t,m);if(result==0)result=m.Id;}
+                long result=0;for(var i=0;i<draft.Lines.Count;i++){var m=Prepare(c,t,draft.Lines[i],draft.WarehouseId,draft.UserId,false);m.Type=StockMovementType.ManualAdjustment;m.OperationKey=draft.OperationKey+"-"+i;m.Reason=draft.Reason.Trim();Append(c,t,m);if(result==0)result=m.Id;}
                 Audit(c,t,"StockMovement",result,"Adjust",null,draft,draft.UserId);return result;
             });
         }
@@ -601,7 +601,7 @@ namespace Almefen.Infrastructure.Repositories
         {
             return Operation(operationKey,"ReverseManual",new{movementId,userId,reason},(c,t)=>{
                 User(c,t,userId);StockRules.Reason(reason);var original=CatalogSql.Read<StockMovement>(c,t,"WHERE Id=@p0",movementId).SingleOrDefault();
-                if(original==null||original.Type!=StockMovementType.Adjustment)throw new ArgumentException("StockReverseInvalid");
+                if(original==null||original.Type!=StockMovementType.ManualAdjustment)throw new ArgumentException("StockReverseInvalid");
                 // Only Adjustment movements can be reversed here. The result is the original
                 // movement's id, not the reversal's id.
                 Compensate(c,t,original,operationKey,userId,reason);Audit(c,t,"StockMovement",movementId,"Reverse",original,new{reason},userId);return movementId;

@@ -202,7 +202,7 @@ namespace Almefen.Infrastructure.Security
         /// after as JSON, leaving absent values null; the caller's transaction decides whether the
         /// row is kept.
         /// </summary>
-        internal static void Log(SQLiteConnection c, SQLiteTransaction t, long? id, string actor, string action, string entity, string entityId, object before, object after)
+        internal static void Log(SQLiteConnection c, SQLiteTransaction t, long? id, string actor, string action, string entity, string entityId, object before = null, object after = null)
         { CatalogSql.Execute(c, t, "INSERT INTO AuditLog(OccurredAt,UserId,Actor,Action,EntityName,EntityId,OldValue,NewValue,Workstation) VALUES(@p0,@p1,@p2,@p3,@p4,@p5,@p6,@p7,@p8)", SqliteCommands.Utc(DateTime.UtcNow), id, actor, action, entity, entityId, before == null ? null : JsonConvert.SerializeObject(before), after == null ? null : JsonConvert.SerializeObject(after), Environment.MachineName); }
         /// <summary>
         /// The actor name is re-read from the current user's row, so user must be set; in every

@@ -14,5 +14,11 @@ namespace Almefen.Application.DTO
         public string BankAccount { get; set; } = "";
         public int Dependants { get; set; }
         public long? BranchId { get; set; }
+        /// <summary>
+        /// Payroll is calculated for active employees only; Disabled selects the IRG rule for
+        /// disabled workers.
+        /// </summary>
+        public bool Active { get; set; } = true;
+        public bool Disabled { get; set; }
     }
 }

@@ -21,6 +21,7 @@ public sealed class GoodsReceiptAttachment : Entity { public long GoodsReceiptId
 public sealed class SupplierInvoiceAttachment : Entity { public long SupplierInvoiceId { get; set; } public long AttachmentId { get; set; } }
 public sealed class SupplierCreditNoteAttachment : Entity { public long SupplierCreditNoteId { get; set; } public long AttachmentId { get; set; } }
 public sealed class PurchaseReturnAttachment : Entity { public long PurchaseReturnId { get; set; } public long AttachmentId { get; set; } }
+public sealed class Attachment : Entity { public string RelativePath { get; set; } public string OriginalName { get; set; } public string Sha256 { get; set; } public long Size { get; set; } }
 public sealed class ExpenseAttachment : Entity { public long ExpenseId { get; set; } public long AttachmentId { get; set; } }
 public sealed class ProductAttachment : Entity { public long ProductId { get; set; } public long AttachmentId { get; set; } }
 public sealed class CustomerAttachment : Entity { public long CustomerId { get; set; } public long AttachmentId { get; set; } }
