@@ -13,7 +13,7 @@ namespace Almefen.Infrastructure.Security
 {
     public static class RepositoryPolicy
     {
-        static readonly string[] ReadPrefixes = { "Get", "List", "Find", "Search", "Options", "Page", "Load", "Read", "Open", "Statement", "History", "Product", "Warehouses", "Numbering", "Balance", "Validate" };
+        static readonly string[] ReadPrefixes = { "Get", "List", "Find", "Search", "Options", "Page", "Load", "Read", "Statement", "History", "Product", "Warehouses", "Numbering", "Balance" };
 
         public static IReadOnlyList<string> Permissions(Type contract, string method, object[] args)
         {
