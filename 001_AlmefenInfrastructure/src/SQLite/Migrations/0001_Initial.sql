@@ -451,6 +451,24 @@ CREATE TABLE "AttributeValue" (
     "UpdatedAt" TEXT NOT NULL
 );
 
+CREATE TABLE "ProductAttribute" (
+    Id INTEGER PRIMARY KEY,
+    "ProductId" INTEGER NOT NULL,
+    "AttributeDefinitionId" INTEGER NOT NULL,
+    "AttributeValueId" INTEGER NOT NULL,
+    "CreatedAt" TEXT NOT NULL,
+    "UpdatedAt" TEXT NOT NULL
+);
+
+CREATE TABLE "VariantAttribute" (
+    Id INTEGER PRIMARY KEY,
+    "ProductVariantId" INTEGER NOT NULL,
+    "AttributeDefinitionId" INTEGER NOT NULL,
+    "AttributeValueId" INTEGER NOT NULL,
+    "CreatedAt" TEXT NOT NULL,
+    "UpdatedAt" TEXT NOT NULL
+);
+
 CREATE TABLE "Category" (
     Id INTEGER PRIMARY KEY,
     "Name" TEXT,
