@@ -1,0 +1,73 @@
+using System;
+using System.Linq;
+using Almefen.Application.Contracts;
+using Almefen.Application.DTO;
+using Almefen.Domain.Entities;
+using Almefen.Infrastructure.Repositories;
+using Xunit;
+
+namespace Almefen.Tests;
+
+public class StockTests
+{
+    sealed class Stocked : IDisposable
+    {
+        public readonly Workspace Workspace = new();
+        public readonly IStockRepository Stock;
+        public readonly CatalogRecord Product;
+        public readonly long Main;
+        public Stocked()
+        {
+            var catalog = Workspace.Secured<ICatalogRepository>(new CatalogRepository(Workspace.Sqlite, Workspace.Paths));
+            Product = catalog.Save(CatalogTests.NewProduct(catalog, "S-001"));
+            Stock = Workspace.Secured<IStockRepository>(new StockRepository(Workspace.Sqlite));
+            Main = Stock.SaveWarehouse(new Warehouse { Code = "MAIN", Name = "Principal", IsDefault = true }).Id;
+        }
+        public StockRequest Request(long warehouse, decimal quantity, long? to = null) => new()
+        {
+            OperationKey = Guid.NewGuid().ToString("N"), UserId = Workspace.Security.Current.Id, WarehouseId = warehouse, ToWarehouseId = to,
+            Reason = "Vérification du stock",
+            Lines = { new StockInput { ProductVariantId = Product.Variants[0].Variant.Id, UnitId = Product.Product.UnitId, Quantity = quantity, UnitCost = 50m } }
+        };
+        public decimal OnHand(long warehouse) => Stock.Balances(new StockFilter { WarehouseId = warehouse }, new PageRequest(1, 50)).Items.Where(r => r.Reference == "S-001").Sum(r => r.Quantity);
+        public void Dispose() => Workspace.Dispose();
+    }
+
+    [Fact]
+    public void AdjustmentsMoveTheBalance()
+    {
+        using var s = new Stocked();
+        s.Stock.Adjust(s.Request(s.Main, 10m));
+        s.Stock.Adjust(s.Request(s.Main, -2m));
+        Assert.Equal(8m, s.OnHand(s.Main));
+    }
+
+    [Fact]
+    public void FreeLicenceKeepsOneActiveWarehouseAndNoTransfers()
+    {
+        using var s = new Stocked();
+        s.Stock.Adjust(s.Request(s.Main, 10m));
+        Assert.Equal("LicenseProRequired", Assert.Throws<UnauthorizedAccessException>(() => s.Stock.SaveWarehouse(new Warehouse { Code = "SECOND", Name = "Annexe" })).Message);
+        Assert.Equal("LicenseProRequired", Assert.Throws<UnauthorizedAccessException>(() => s.Stock.Transfer(s.Request(s.Main, 3m, s.Main + 1))).Message);
+        Assert.Equal(10m, s.OnHand(s.Main));
+    }
+
+    [Fact]
+    public void NegativeStockAndFractionalPiecesAreRefusedByDefault()
+    {
+        using var s = new Stocked();
+        s.Stock.Adjust(s.Request(s.Main, 10m));
+        Assert.Equal("StockInsufficient", Assert.Throws<InvalidOperationException>(() => s.Stock.Adjust(s.Request(s.Main, -11m))).Message);
+        Assert.ThrowsAny<ArgumentException>(() => s.Stock.Adjust(s.Request(s.Main, 0.5m)));
+        Assert.Equal(10m, s.OnHand(s.Main));
+    }
+
+    [Fact]
+    public void ManualMovementIsReversed()
+    {
+        using var s = new Stocked();
+        long movement = s.Stock.Adjust(s.Request(s.Main, 4m));
+        s.Stock.ReverseManual(Guid.NewGuid().ToString("N"), movement, s.Workspace.Security.Current.Id, "Correction de saisie");
+        Assert.Equal(0m, s.OnHand(s.Main));
+    }
+}
