@@ -10,7 +10,7 @@ namespace Almefen.Tests;
 
 public class StockTests
 {
-    sealed class Stocked : IDisposable
+    internal sealed class Stocked : IDisposable
     {
         public readonly Workspace Workspace = new();
         public readonly IStockRepository Stock;

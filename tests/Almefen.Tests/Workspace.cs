@@ -35,7 +35,7 @@ public sealed class Workspace : IDisposable
         new CompanyRepository(Sqlite, Paths).Initialize(new InitialCompanySetup
         {
             Company = new() { LegalName = "Société TEST", Currency = "DZD", CurrencyDecimals = 2,
-                TimeZoneId = "Africa/Algiers", ActivityProfile = "general" },
+                TimeZoneId = "Africa/Algiers", ActivityProfile = "general", TaxEnabled = true, DefaultTaxRate = 19m },
             Username = "admin", DisplayName = "Admin TEST", Password = "Test1234"
         });
         if (login && !Security.Login("admin", "Test1234")) throw new InvalidOperationException("login failed");
