@@ -1574,6 +1574,14 @@ INSERT INTO Permission(Code) VALUES ('ViewCatalog'), ('ManageCatalog'), ('ViewCu
     ('ManageUsers'), ('ViewAudit'), ('EditSettings'), ('RestoreBackup'), ('ViewAccounting'),
     ('ManageAccounting'), ('CloseAccounting'), ('ViewHR'), ('ManageHR'), ('ManagePayroll'),
     ('ViewOrganization'), ('ManageOrganization'), ('ViewSharedAgenda'), ('ManageSharedAgenda');
-INSERT INTO Role(Name, CreatedAt, UpdatedAt) VALUES ('Administrateur', strftime('%Y-%m-%dT%H:%M:%fZ', 'now'), strftime('%Y-%m-%dT%H:%M:%fZ', 'now'));
+INSERT INTO Role(Name, CreatedAt, UpdatedAt) VALUES ('Administrateur', strftime('%Y-%m-%dT%H:%M:%S', 'now') || '.0000000Z', strftime('%Y-%m-%dT%H:%M:%S', 'now') || '.0000000Z');
 INSERT INTO RolePermission(RoleId, PermissionId, CreatedAt, UpdatedAt)
 SELECT r.Id, p.Id, r.CreatedAt, r.CreatedAt FROM Role r, Permission p;
+
+-- The finance forms preselect the first register, method and category, and the finance checks pay
+-- by the CASH and WIRE methods, so a new database starts with these.
+INSERT INTO PaymentMethod(Code, Name, AffectsCashRegister, CreatedAt, UpdatedAt) VALUES
+    ('CASH', 'Espèces', 1, strftime('%Y-%m-%dT%H:%M:%S', 'now') || '.0000000Z', strftime('%Y-%m-%dT%H:%M:%S', 'now') || '.0000000Z'),
+    ('WIRE', 'Virement', 0, strftime('%Y-%m-%dT%H:%M:%S', 'now') || '.0000000Z', strftime('%Y-%m-%dT%H:%M:%S', 'now') || '.0000000Z');
+INSERT INTO CashRegister(Code, Name, CreatedAt, UpdatedAt) VALUES ('CAISSE', 'Caisse principale', strftime('%Y-%m-%dT%H:%M:%S', 'now') || '.0000000Z', strftime('%Y-%m-%dT%H:%M:%S', 'now') || '.0000000Z');
+INSERT INTO ExpenseCategory(Name, CreatedAt, UpdatedAt) VALUES ('Divers', strftime('%Y-%m-%dT%H:%M:%S', 'now') || '.0000000Z', strftime('%Y-%m-%dT%H:%M:%S', 'now') || '.0000000Z');
