@@ -16,7 +16,7 @@ using Almefen.Infrastructure.Backup;
 
 namespace Almefen.Desktop;
 
-public partial class App : Application
+public partial class App : System.Windows.Application
 {
     AppComposition? composition;
     MainWindowViewModel? shell;

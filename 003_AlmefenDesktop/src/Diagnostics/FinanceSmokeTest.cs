@@ -25,8 +25,8 @@ internal static class FinanceSmokeTest
         var options = repository.Options();
         // Assumes product "UI-P01" and at least one user, customer and warehouse already exist;
         // First() throws on an empty set.
-        var product = sales.FindProducts("UI-P01", SalesKind.SalesInvoice).First();
-        var draft = sales.NewDraft(SalesKind.SalesInvoice);
+        var product = sales.FindProducts("UI-P01", SalesKind.Invoice).First();
+        var draft = sales.NewDraft(SalesKind.Invoice);
         draft.UserId = options.Users.First().Id;
         draft.CustomerId = options.Customers.First().Id;
         draft.WarehouseId = stock.Options().Warehouses.First().Id;
@@ -44,7 +44,7 @@ internal static class FinanceSmokeTest
         draft = sales.Save(StockInputText.Key(), draft);
         // The invoice has to be validated before it reaches receivables and before the sales page
         // enables its pay button.
-        sales.Validate(StockInputText.Key(), SalesKind.SalesInvoice, draft.Id, draft.Revision, draft.UserId);
+        sales.Validate(StockInputText.Key(), SalesKind.Invoice, draft.Id, draft.Revision, draft.UserId);
 
         shell.NavigateCommand.Execute("cash/sessions");
         var sessions = await Ready(shell);
@@ -77,7 +77,7 @@ internal static class FinanceSmokeTest
             "Navigation discarded payment draft.");
         await Capture(window, directory, "finance-payment-light.png", true);
         Require(await debt.SaveAsync(), "Cash payment failed: " + debt.Status);
-        Require(repository.Invoice(FinanceSide.Receivable, invoice.Id).Paid >= 10, "Payment was not allocated.");
+        Require(repository.Invoice(FinanceSide.Customer, invoice.Id).Paid >= 10, "Payment was not allocated.");
 
         shell.NavigateCommand.Execute("customers/payments");
         var payments = await Ready(shell);
@@ -181,7 +181,7 @@ internal static class FinanceSmokeTest
 
         shell.NavigateCommand.Execute("suppliers/payables");
         var payables = await Ready(shell);
-        Require(payables.IsDebt && payables.Side == FinanceSide.Payable, "Supplier financial routes missing.");
+        Require(payables.IsDebt && payables.Side == FinanceSide.Supplier, "Supplier financial routes missing.");
         shell.NavigateCommand.Execute("cash/methods");
         var methods = await Ready(shell);
         methods.Selected = methods.Rows.First();
@@ -192,7 +192,7 @@ internal static class FinanceSmokeTest
         methods.CancelCommand.Execute(null);
 
         var paymentWindow = new FinanceDialogs(repository, logger)
-            .CreatePaymentWindow(FinanceSide.Receivable, draft.Id);
+            .CreatePaymentWindow(FinanceSide.Customer, draft.Id);
         paymentWindow.Show();
         var paymentForm = (FinancePageViewModel)paymentWindow.DataContext;
         // The dialog counts as ready once it stops loading or leaves edit mode.

@@ -21,7 +21,7 @@ internal static class LifetimeLicenseSmokeTest
         Directory.CreateDirectory(directory);
         // Every module and every route inside it must have lost its Pro lock, not only the
         // top-level modules.
-        if (app.License.Rights.State != LicenseState.Lifetime ||
+        if (app.License.Rights.State != LicenseState.ProLifetime ||
             shell.Modules.Any(m => m.IsProLocked || m.Routes.Any(r => r.IsProLocked)))
             throw new InvalidOperationException("Lifetime did not remove Pro padlocks.");
         shell.NavigateCommand.Execute("settings/license");

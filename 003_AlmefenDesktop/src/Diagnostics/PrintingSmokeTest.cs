@@ -57,7 +57,7 @@ internal static class PrintingSmokeTest
         // Needs at least one active invoice already saved; First throws when there is none.
         var saved = sales.Search(
             SalesKind.Invoice,
-            new SalesFilter { State = DocumentState.Active },
+            new SalesFilter { State = DocumentState.Validated },
             new PageRequest(1, 50)).Items.First();
         var preview = new CommercialPreviewWindow(
             sales,
@@ -158,7 +158,7 @@ internal static class PrintingSmokeTest
             Number = "EXEMPLE-16-001",
             Currency = "DZD",
             CurrencyDecimals = 2,
-            State = DocumentState.Active,
+            State = DocumentState.Validated,
             DocumentDate = new DateTime(2026, 10, 4),
             DueDate = new DateTime(2026, 11, 4),
             CompanySnapshot =

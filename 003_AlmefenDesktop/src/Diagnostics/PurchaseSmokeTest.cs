@@ -35,9 +35,9 @@ namespace Almefen.Desktop.Diagnostics
             // The page loads asynchronously after navigation, so reading its state before IsBusy
             // clears would see stale data.
             await Wait(() => page.IsBusy);
-            Require(page.Kind == SalesKind.Purchase, "Purchase route is not connected.");
+            Require(page.Kind == SalesKind.SupplierInvoice, "Purchase route is not connected.");
             var order = new SalesEditorViewModel(
-                SalesKind.Purchase,
+                SalesKind.SupplierInvoice,
                 null,
                 false,
                 purchases,
@@ -91,9 +91,9 @@ namespace Almefen.Desktop.Diagnostics
                 purchases,
                 stock,
                 logger,
-                SalesKind.Purchase,
+                SalesKind.SupplierInvoice,
                 orderId,
-                SalesKind.PurchaseReceipt,
+                SalesKind.GoodsReceipt,
                 1m,
                 directory,
                 "purchase-receipt-partial-light.png");
@@ -107,9 +107,9 @@ namespace Almefen.Desktop.Diagnostics
                 purchases,
                 stock,
                 logger,
-                SalesKind.PurchaseReceipt,
+                SalesKind.GoodsReceipt,
                 receipt.ResultId,
-                SalesKind.PurchaseInvoice,
+                SalesKind.SupplierInvoice,
                 1m,
                 directory,
                 "purchase-receipt-invoice-light.png");
@@ -135,9 +135,9 @@ namespace Almefen.Desktop.Diagnostics
                 purchases,
                 stock,
                 logger,
-                SalesKind.PurchaseInvoice,
+                SalesKind.SupplierInvoice,
                 invoice.ResultId,
-                SalesKind.PurchaseCredit,
+                SalesKind.SupplierCreditNote,
                 1m,
                 directory,
                 "purchase-credit-dark.png");
@@ -153,7 +153,7 @@ namespace Almefen.Desktop.Diagnostics
                 purchases,
                 stock,
                 logger,
-                SalesKind.PurchaseReceipt,
+                SalesKind.GoodsReceipt,
                 receipt.ResultId,
                 SalesKind.PurchaseReturn,
                 1m,
@@ -179,7 +179,7 @@ namespace Almefen.Desktop.Diagnostics
                 "Supplier return cancellation failed to restore stock.");
 
             var direct = new SalesEditorViewModel(
-                SalesKind.PurchaseInvoice,
+                SalesKind.SupplierInvoice,
                 null,
                 false,
                 purchases,
@@ -209,7 +209,7 @@ namespace Almefen.Desktop.Diagnostics
             long directId = direct.Document.Id;
             form.Close();
             var resumed = new SalesEditorViewModel(
-                SalesKind.PurchaseInvoice,
+                SalesKind.SupplierInvoice,
                 directId,
                 false,
                 purchases,
@@ -237,7 +237,7 @@ namespace Almefen.Desktop.Diagnostics
             // Validating an invoice that has no source document must create one hidden receipt.
             // That receipt appears as the only related link and is recorded on the document.
             Require(
-                resumed.Related.Single().Link.Kind == SalesKind.PurchaseReceipt &&
+                resumed.Related.Single().Link.Kind == SalesKind.GoodsReceipt &&
                 resumed.Document.ImplicitReceiptId != null,
                 "Direct invoice receipt not visible.");
             // The AddResultAsync line has no quantity set, and the implicit receipt adds one more
@@ -340,7 +340,7 @@ namespace Almefen.Desktop.Diagnostics
             // row parses the same way every run.
             model.Rows[0].Quantity = quantity.ToString(CultureInfo.InvariantCulture);
             // Only purchase invoices take a supplier reference.
-            if (target == SalesKind.PurchaseInvoice)
+            if (target == SalesKind.SupplierInvoice)
                 model.SupplierReference = "UI-LINK-01";
             var window = new SalesConversionWindow(model)
             {

@@ -56,15 +56,15 @@ internal static class SalesSmokeTest
         form.Close();
 
         var order = await Convert(window, sales, stock, logger, SalesKind.Quote, quoteId,
-            SalesKind.Order, 3m, directory, "sales-quote-conversion-light.png");
+            SalesKind.SalesOrder, 3m, directory, "sales-quote-conversion-light.png");
         // Baseline stock for UI-P01; every later check is measured against this value, not against
         // absolute numbers.
         decimal before = Quantity(stock);
-        var first = await Convert(window, sales, stock, logger, SalesKind.Order, order.ResultId,
-            SalesKind.Delivery, 1m, directory, "sales-delivery-partial-light.png");
+        var first = await Convert(window, sales, stock, logger, SalesKind.SalesOrder, order.ResultId,
+            SalesKind.DeliveryNote, 1m, directory, "sales-delivery-partial-light.png");
         // Only the delivery moves stock: delivering 1 unit takes it from before to before - 1.
         Require(Quantity(stock) == before - 1m, "Delivery did not execute stock once.");
-        var invoice = await Convert(window, sales, stock, logger, SalesKind.Delivery, first.ResultId,
+        var invoice = await Convert(window, sales, stock, logger, SalesKind.DeliveryNote, first.ResultId,
             SalesKind.Invoice, 1m, directory, "sales-delivery-invoice-light.png");
         // The invoice comes from the delivery, so stock must stay at before - 1; a second
         // decrement would mean the goods went out twice.
@@ -78,11 +78,11 @@ internal static class SalesSmokeTest
         await Capture(window, directory, "sales-invoices-light.png");
         shell.SetThemeCommand.Execute("Dark");
         await Convert(window, sales, stock, logger, SalesKind.Invoice, invoice.ResultId,
-            SalesKind.Credit, 1m, directory, "sales-credit-dark.png");
+            SalesKind.CreditNote, 1m, directory, "sales-credit-dark.png");
         // A credit is financial only, so stock stays at before - 1.
         Require(Quantity(stock) == before - 1m, "Financial credit changed stock.");
         var returnDraft = await Convert(window, sales, stock, logger, SalesKind.Invoice, invoice.ResultId,
-            SalesKind.Return, 1m, directory, "sales-return-dark.png");
+            SalesKind.SalesReturn, 1m, directory, "sales-return-dark.png");
         // The return puts the delivered unit back, bringing stock to before.
         Require(Quantity(stock) == before, "Physical return did not restore stock.");
         shell.NavigateCommand.Execute("sales/returns");

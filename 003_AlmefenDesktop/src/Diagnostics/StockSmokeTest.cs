@@ -53,7 +53,7 @@ internal static class StockSmokeTest {
 		await Wait(() => movements.IsBusy);
 		// Picks the -2 removal by type and quantity; Single throws if more than one adjustment
 		// matches.
-		movements.SelectedMovement = movements.Movements.Single(m => m.Row.Movement.Type == Domain.Enums.StockMovementType.Adjustment && m.Row.Movement.Quantity == -2M);
+		movements.SelectedMovement = movements.Movements.Single(m => m.Row.Movement.Type == Domain.Enums.StockMovementType.ManualAdjustment && m.Row.Movement.Quantity == -2M);
 		movements.SelectedUser = movements.Users.First(); movements.Reason = "Correction de saisie";
 		Require(await movements.ReverseAsync(), "Manual reversal failed.");
 		await Capture(window, directory, "stock-movements-dark.png");
@@ -96,7 +96,7 @@ internal static class StockSmokeTest {
 		counts.Reason = "Recomptage après mouvement"; Require(await counts.CancelAsync(), "Draft cancellation failed.");
 		countWindow.Close(); await sessions.ReloadAsync(); await Capture(window, directory, "stock-inventories-dark.png");
 
-		long unit = catalog.Lookups(Application.DTO.CatalogLookupKind.Units).Single(u => u.Code == "PCE").Id;
+		long unit = catalog.Lookups(Application.DTO.CatalogLookupKind.Unit).Single(u => u.Code == "PCE").Id;
 		var tracked = catalog.Save(new Application.DTO.CatalogRecord { Product = new() {
 			Reference = "UI-ST01", Designation = "Appareil suivi de vérification", UnitId = unit, TracksLots = true,
 			TracksSerialNumbers = true, TracksExpiration = true, PurchasePrice = 30M, SalePrice = 50M } });

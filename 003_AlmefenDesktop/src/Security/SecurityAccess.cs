@@ -144,7 +144,7 @@ public sealed class SecurityAccess : INotifyPropertyChanged
             if (model is ViewModels.PartnerPageViewModel p && new[] { "NewCommand", "ArchiveCommand" }.Contains(name))
                 required = p.Route.ModuleId == "suppliers" ? "ManageSuppliers" : "ManageCustomers";
             if (model is ViewModels.PartnerEditorViewModel pe && name == "SaveCommand")
-                required = pe.Kind == Domain.Entities.PartnerKind.Provider ? "ManageSuppliers" : "ManageCustomers";
+                required = pe.Kind == Domain.Entities.PartnerKind.Supplier ? "ManageSuppliers" : "ManageCustomers";
             if (model is ViewModels.AccountingPageViewModel && new[] { "SaveCommand", "PostCommand", "ReverseCommand", "SaveAccountCommand", "ImportCommand" }.Contains(name))
                 required = "ManageAccounting";
             if (model is ViewModels.AccountingPageViewModel && name == "MatchCommand")

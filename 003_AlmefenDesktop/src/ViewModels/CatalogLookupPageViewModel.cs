@@ -34,7 +34,7 @@ public sealed class CatalogLookupPageViewModel : PageViewModel, IInputValidation
     public bool HasCode => Kind == CatalogLookupKind.Unit || IsAttribute;
     public bool IsUnit => Kind == CatalogLookupKind.Unit;
     public bool IsCategory => Kind == CatalogLookupKind.Category;
-    public bool IsAttribute => Kind == CatalogLookupKind.Attribute;
+    public bool IsAttribute => Kind == CatalogLookupKind.AttributeDefinition;
     public ObservableCollection<CatalogLookup> Rows { get; } = [];
     public ObservableCollection<CatalogLookup> Parents { get; } = [];
     public IReadOnlyList<AttributeTypeChoice> Types { get; } = Enum.GetValues(typeof(AttributeDataType))

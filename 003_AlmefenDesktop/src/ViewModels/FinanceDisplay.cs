@@ -4,11 +4,8 @@ using Commands;
 using Navigation;
 using Almefen.Application.Contracts;
 using Almefen.Application.DTO;
-using Almefen.Cloud;
 using Almefen.Desktop.Resources;
 using Almefen.Desktop.Security;
-using Almefen.Desktop.Services;
-using Almefen.License;
 using Almefen.Licensing;
 
 /// <summary>

@@ -39,7 +39,7 @@ public sealed class FinancePageViewModel : PageViewModel {
     /// The side depends only on the route prefix. Any route that does not start with "suppliers/"
     /// is treated as the customer side.
     /// </summary>
-    public FinanceSide Side => sourceId.StartsWith("suppliers/") ? FinanceSide.Suppliers : FinanceSide.Customers;
+    public FinanceSide Side => sourceId.StartsWith("suppliers/") ? FinanceSide.Supplier : FinanceSide.Customer;
     public string EditLabel => Resources.Text.Get(IsLookup ? "CatalogEdit" : IsDebt ? "FinPay" : "FinApply");
     public string NewLabel => Resources.Text.Get(IsPayments || IsDebt ? "FinPay" : "FinNew");
     public string AmountHeader => Resources.Text.Get(IsSessions ? "FinTheory" : IsDebt || IsBalances ? "FinNet" : "FinAmountShort");
@@ -60,9 +60,9 @@ public sealed class FinancePageViewModel : PageViewModel {
     public bool IsCash => sourceId == "cash/overview" || sourceId == "cash/movements";
     public bool IsExpenses => sourceId == "expenses/list";
     public bool IsLookup => sourceId is "cash/registers" or "cash/methods" or "expenses/categories";
-    public FinanceLookupKind LookupKind => sourceId == "cash/registers" ? FinanceLookupKind.Register : sourceId == "cash/methods" ? FinanceLookupKind.Method : FinanceLookupKind.Category;
-    public bool HasCode => IsLookup && LookupKind != FinanceLookupKind.Category;
-    public bool HasCashFlag => IsLookup && LookupKind == FinanceLookupKind.Method;
+    public FinanceLookupKind LookupKind => sourceId == "cash/registers" ? FinanceLookupKind.CashRegister : sourceId == "cash/methods" ? FinanceLookupKind.PaymentMethod : FinanceLookupKind.ExpenseCategory;
+    public bool HasCode => IsLookup && LookupKind != FinanceLookupKind.ExpenseCategory;
+    public bool HasCashFlag => IsLookup && LookupKind == FinanceLookupKind.PaymentMethod;
     public bool IsPaymentEditor => IsEditing && (action == "pay" || action == "allocate");
     public bool IsNewPayment => IsEditing && action == "pay";
     public bool IsExpenseEditor => IsEditing && action == "spend";
@@ -233,7 +233,7 @@ public sealed class FinancePageViewModel : PageViewModel {
             options = await Task.Run(() => repository.Options());
             // The viewed session id is captured before AllSessions is replaced. This lets the same
             // session stay selected after the refresh, with a fallback to the first session.
-            Users = options.Users; Methods = options.Methods; Registers = options.Registers; Categories = options.Categories; Parties = Side == FinanceSide.Customers ? options.Customers : options.Suppliers; OpenSessions = options.OpenSessions; long? viewed = ViewedSession?.Session.Id;
+            Users = options.Users; Methods = options.Methods; Registers = options.Registers; Categories = options.Categories; Parties = Side == FinanceSide.Customer ? options.Customers : options.Suppliers; OpenSessions = options.OpenSessions; long? viewed = ViewedSession?.Session.Id;
             AllSessions = await Task.Run(AllSessionRows);
             foreach (string name in new[] { "Users", "Methods", "Registers", "Categories", "Parties", "OpenSessions", "AllSessions" }) RaisePropertyChanged(name);
             ViewedSession = AllSessions.FirstOrDefault(s => s.Session.Id == viewed) ?? AllSessions.FirstOrDefault();

@@ -131,7 +131,7 @@ public sealed partial class MainWindowViewModel
                 {
                     // Any purchases route not named here is a plain purchase. Everything else in
                     // sales or point of sale defaults to an invoice.
-                    var kind = route.Id == "sales/quotes" ? SalesKind.Quote : route.Id == "sales/orders" ? SalesKind.Order : route.Id == "sales/deliveries" ? SalesKind.Delivery : route.Id == "sales/credits" ? SalesKind.Credit : (route.Id == "sales/returns" || route.Id == "pos/returns") ? SalesKind.Return : route.Id == "purchases/orders" ? SalesKind.PurchaseOrder : route.Id == "purchases/receipts" ? SalesKind.PurchaseReceipt : route.Id == "purchases/credits" ? SalesKind.PurchaseCredit : route.Id == "purchases/returns" ? SalesKind.PurchaseReturn : route.ModuleId == "purchases" ? SalesKind.Purchase : SalesKind.Invoice;
+                    var kind = route.Id == "sales/quotes" ? SalesKind.Quote : route.Id == "sales/orders" ? SalesKind.SalesOrder : route.Id == "sales/deliveries" ? SalesKind.DeliveryNote : route.Id == "sales/credits" ? SalesKind.CreditNote : (route.Id == "sales/returns" || route.Id == "pos/returns") ? SalesKind.SalesReturn : route.Id == "purchases/orders" ? SalesKind.PurchaseOrder : route.Id == "purchases/receipts" ? SalesKind.GoodsReceipt : route.Id == "purchases/credits" ? SalesKind.SupplierCreditNote : route.Id == "purchases/returns" ? SalesKind.PurchaseReturn : route.ModuleId == "purchases" ? SalesKind.SupplierInvoice : SalesKind.Invoice;
                     page = new SalesPageViewModel(route, kind, salesRepository, stockRepository, logger, salesDialogs, financeRepository is null ? null : new FinanceDialogs(financeRepository, logger).Pay);
                 }
                 salesPages.Add(route.Id, page);
@@ -176,7 +176,7 @@ public sealed partial class MainWindowViewModel
                 return productsPage;
             }
             // Any products route other than the three named ones becomes the tax-rate lookup.
-            var kind = route.Id == "products/categories" ? CatalogLookupKind.Category : route.Id == "products/units" ? CatalogLookupKind.Unit : route.Id == "products/brands" ? CatalogLookupKind.Brand : CatalogLookupKind.TaxRate;
+            var kind = route.Id == "products/categories" ? CatalogLookupKind.Category : route.Id == "products/units" ? CatalogLookupKind.Unit : route.Id == "products/brands" ? CatalogLookupKind.Brand : CatalogLookupKind.AttributeDefinition;
             if (!lookupPages.TryGetValue(kind, out var page))
             {
                 page = new CatalogLookupPageViewModel(route, kind, catalogRepository, logger);

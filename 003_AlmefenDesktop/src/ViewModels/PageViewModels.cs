@@ -326,6 +326,15 @@ namespace Almefen.Desktop.ViewModels
     }
 
     /// <summary>
+    /// One product of the catalog list with the code of its unit.
+    /// </summary>
+    public sealed class ProductListRow
+    {
+        public Almefen.Domain.Entities.Product Product { get; set; }
+        public string? Unit { get; set; }
+    }
+
+    /// <summary>
     /// Partner must be set before State or Type is read, because both read its flags.
     /// </summary>
     public sealed class PartnerListRow

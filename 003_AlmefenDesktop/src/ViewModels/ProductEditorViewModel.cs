@@ -332,7 +332,7 @@ public sealed class ProductEditorViewModel : ViewModelBase, IInputValidationStat
                 Units: repository.Lookups(CatalogLookupKind.Unit, true),
                 Categories: repository.Lookups(CatalogLookupKind.Category, true),
                 Brands: repository.Lookups(CatalogLookupKind.Brand, true),
-                Definitions: repository.Lookups(CatalogLookupKind.Definition, true),
+                Definitions: repository.Lookups(CatalogLookupKind.AttributeDefinition, true),
                 Suppliers: repository.Suppliers()));
             if (id.HasValue && data.Record is null)
             {

@@ -44,8 +44,8 @@ public sealed class SalesConversionViewModel : ViewModelBase
     /// Only invoices and shipments let the user pick lot and serial; other targets copy them from
     /// the source line.
     /// </summary>
-    public bool NeedsTracking => Target is SalesKind.Invoice or SalesKind.Shipment;
-    public bool IsSupplierInvoice => Target == SalesKind.PurchaseInvoice;
+    public bool NeedsTracking => Target is SalesKind.Invoice or SalesKind.DeliveryNote;
+    public bool IsSupplierInvoice => Target == SalesKind.SupplierInvoice;
     public IReadOnlyList<StockChoice> Users { get; private set; } = null!;
     public StockChoice? SelectedUser { get => selectedUser; set => SetProperty(ref selectedUser, value); }
     public IReadOnlyList<Warehouse> Warehouses { get; private set; } = null!;

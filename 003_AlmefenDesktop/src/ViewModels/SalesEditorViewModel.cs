@@ -40,7 +40,7 @@ public sealed class SalesEditorViewModel : ViewModelBase
     public string EditorHint => Text.Get(IsPurchase ? "PurchaseEditorHint" : "SalesEditorHint");
     public string AddLabel => Text.Get(IsPurchase ? "PurchaseAdd" : "SalesAdd");
     public string Title => Text.Get(IsPos ? "SalesPosTitle" : "SalesKind_" + Kind);
-    public string NumberLabel => document?.State is DocumentState.Done or DocumentState.Canceled ? document.Number : Text.Get("SalesDraft") + (document?.Id > 0 ? " #" + document.Id : "");
+    public string NumberLabel => document?.State is DocumentState.Validated or DocumentState.Cancelled ? document.Number : Text.Get("SalesDraft") + (document?.Id > 0 ? " #" + document.Id : "");
     /// <summary>
     /// Each change to the busy flag refreshes the state properties and the CanExecute of the
     /// commands.

@@ -89,10 +89,10 @@ namespace Almefen.Desktop.ViewModels
         public bool IsPos => Route.Id == "sales/pos" || Route.ModuleId == "pos" && !Route.Id.EndsWith("/returns");
         public string PartyLabel => Text.Get(DocumentKinds.IsPurchase(Kind) ? "PurchaseSupplier" : "SalesCustomer");
         public string ListHint => Text.Get(DocumentKinds.IsPurchase(Kind) ? "PurchaseListHint" : "SalesListHint");
-        public bool CanCreate => Kind != SalesKind.CreditNote && Kind != SalesKind.Return && Kind != SalesKind.PurchaseCreditNote && Kind != SalesKind.PurchaseReturn;
-        public bool CanConvert => Kind == SalesKind.Quote || Kind == SalesKind.Order || Kind == SalesKind.Delivery || Kind == SalesKind.Sale ||
-            Kind == SalesKind.PurchaseOrder || Kind == SalesKind.PurchaseReceipt || Kind == SalesKind.PurchaseInvoice;
-        public bool CanReturn => Kind == SalesKind.Sale || Kind == SalesKind.PurchaseReceipt;
+        public bool CanCreate => Kind != SalesKind.CreditNote && Kind != SalesKind.SalesReturn && Kind != SalesKind.SupplierCreditNote && Kind != SalesKind.PurchaseReturn;
+        public bool CanConvert => Kind == SalesKind.Quote || Kind == SalesKind.SalesOrder || Kind == SalesKind.DeliveryNote || Kind == SalesKind.Invoice ||
+            Kind == SalesKind.PurchaseOrder || Kind == SalesKind.GoodsReceipt || Kind == SalesKind.SupplierInvoice;
+        public bool CanReturn => Kind == SalesKind.Invoice || Kind == SalesKind.GoodsReceipt;
         public string CreateLabel => Text.Get(IsPos ? "SalesNewTicket" : "SalesNew_" + Kind);
         public string ConvertLabel => Text.Get("SalesConvert_" + Kind);
         public DateTime? From { get; set; }
@@ -128,14 +128,14 @@ namespace Almefen.Desktop.ViewModels
                 catch (Exception error) { Status = CatalogUi.Failure(Logger, error); }
             }, _ => IsEditable && Selected != null);
             // The list reloads after the payment action so the document's new state shows.
-            PayCommand = new RelayCommand(async _ => { pay?.Invoke(DocumentKinds.IsPurchase(Kind) ? FinanceSide.Expense : FinanceSide.Income, Selected.Document.Id); await ReloadAsync(); }, _ => IsEditable && pay != null && (Kind == SalesKind.Sale || Kind == SalesKind.PurchaseInvoice) && Selected?.Document.State == DocumentState.Saved);
+            PayCommand = new RelayCommand(async _ => { pay?.Invoke(DocumentKinds.IsPurchase(Kind) ? FinanceSide.Supplier : FinanceSide.Customer, Selected.Document.Id); await ReloadAsync(); }, _ => IsEditable && pay != null && (Kind == SalesKind.Invoice || Kind == SalesKind.SupplierInvoice) && Selected?.Document.State == DocumentState.Validated);
             // A new search always starts again from the first page.
             SearchCommand = new RelayCommand(async _ => { page = 1; await ReloadAsync(); }, _ => IsEditable);
             NewCommand = new RelayCommand(async _ => { if (dialogs?.Edit(Kind, null, IsPos) ?? false) await ReloadAsync(); }, _ => IsEditable && CanCreate);
             OpenCommand = new RelayCommand(async _ => { if (Selected != null && (dialogs?.Edit(Kind, Selected.Document.Id, IsPos) ?? false)) await ReloadAsync(); }, _ => IsEditable && Selected != null);
-            ConvertCommand = new RelayCommand(async _ => await ConvertAsync(false), _ => IsEditable && CanConvert && Selected?.Document.State == DocumentState.Saved);
-            ReturnCommand = new RelayCommand(async _ => await ConvertAsync(true), _ => IsEditable && CanReturn && Selected?.Document.State == DocumentState.Saved);
-            CancelCommand = new RelayCommand(async _ => await CancelAsync(), _ => IsEditable && Selected != null && !Selected.Document.IsDiscarded && Selected.Document.State != DocumentState.Canceled);
+            ConvertCommand = new RelayCommand(async _ => await ConvertAsync(false), _ => IsEditable && CanConvert && Selected?.Document.State == DocumentState.Validated);
+            ReturnCommand = new RelayCommand(async _ => await ConvertAsync(true), _ => IsEditable && CanReturn && Selected?.Document.State == DocumentState.Validated);
+            CancelCommand = new RelayCommand(async _ => await CancelAsync(), _ => IsEditable && Selected != null && !Selected.Document.IsDiscarded && Selected.Document.State != DocumentState.Cancelled);
             PreviousCommand = new RelayCommand(async _ => { page--; await ReloadAsync(); }, _ => IsEditable && page > 1);
             // Next stays enabled only while rows remain past this page: with a total of 50, page 2
             // gives 2 * 25 = 50, which is not below 50, so it is disabled.
@@ -184,13 +184,13 @@ namespace Almefen.Desktop.ViewModels
             // receipt, invoice, credit note; any other kind, in practice a sale, falls through to
             // a credit note.
             var target = returned
-                ? Kind == SalesKind.PurchaseReceipt ? SalesKind.PurchaseReturn : SalesKind.Return
-                : Kind == SalesKind.PurchaseOrder ? SalesKind.PurchaseReceipt
-                : Kind == SalesKind.PurchaseReceipt ? SalesKind.PurchaseInvoice
-                : Kind == SalesKind.PurchaseInvoice ? SalesKind.PurchaseCreditNote
-                : Kind == SalesKind.Quote ? SalesKind.Order
-                : Kind == SalesKind.Order ? SalesKind.Delivery
-                : Kind == SalesKind.Delivery ? SalesKind.Sale
+                ? Kind == SalesKind.GoodsReceipt ? SalesKind.PurchaseReturn : SalesKind.SalesReturn
+                : Kind == SalesKind.PurchaseOrder ? SalesKind.GoodsReceipt
+                : Kind == SalesKind.GoodsReceipt ? SalesKind.SupplierInvoice
+                : Kind == SalesKind.SupplierInvoice ? SalesKind.SupplierCreditNote
+                : Kind == SalesKind.Quote ? SalesKind.SalesOrder
+                : Kind == SalesKind.SalesOrder ? SalesKind.DeliveryNote
+                : Kind == SalesKind.DeliveryNote ? SalesKind.Invoice
                 : SalesKind.CreditNote;
             if (dialogs?.Convert(Kind, Selected.Document.Id, target) ?? false)
             {

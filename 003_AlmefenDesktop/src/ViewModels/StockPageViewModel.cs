@@ -108,11 +108,11 @@ namespace Almefen.Desktop.ViewModels
             // reversed, and only a confirmed transfer can be cancelled.
             ReverseCommand = new RelayCommand(async p => await ReverseAsync(),
                 p => !IsBusy && ((IsMovements && SelectedMovement != null &&
-                    SelectedMovement.Row.Movement.Type == StockMovementType.Adjustment &&
+                    SelectedMovement.Row.Movement.Type == StockMovementType.ManualAdjustment &&
                     !SelectedMovement.Row.IsReversed &&
                     !SelectedMovement.Row.Movement.ReversalOfId.HasValue) ||
                     (IsTransfers && SelectedTransfer != null &&
-                        SelectedTransfer.Transfer.State == DocumentState.Confirmed)));
+                        SelectedTransfer.Transfer.State == DocumentState.Validated)));
         }
 
         public override async Task ReloadAsync()

@@ -29,7 +29,7 @@ namespace Almefen.Desktop.Views
         {
             // The navigation entry chosen by side decides whether the model works on receivables
             // or payables.
-            var model = new FinancePageViewModel(new NavigationCatalog().Find(side == FinanceSide.Customers ? "customers/receivables" : "suppliers/payables"), repository, logger);
+            var model = new FinancePageViewModel(new NavigationCatalog().Find(side == FinanceSide.Customer ? "customers/receivables" : "suppliers/payables"), repository, logger);
             // The owner is the active window, falling back to the main window. The dialog then
             // centers on whatever opened it, even another dialog.
             var owner = System.Windows.Application.Current.Windows.Cast<Window>().LastOrDefault(w => w.IsActive) ?? System.Windows.Application.Current.MainWindow;
