@@ -19,6 +19,11 @@ namespace Almefen.Infrastructure.Security
   /// blocked.
   /// </summary>
   public static void Demand(IFeatureService features,Almefen.Domain.Enums.Feature feature){if(features!=null&&!features.IsEnabled(feature))throw new UnauthorizedAccessException("LicenseProRequired");}
+  /// <summary>
+  /// The reports open without AdvancedReports: the overview and the plain totals of sales,
+  /// purchases, stock, balances, expenses and cash. Rankings, margins and analyses need the feature.
+  /// </summary>
+  public static bool IsEssentialReport(ReportKind kind)=>kind is ReportKind.Overview or ReportKind.Sales or ReportKind.Purchases or ReportKind.Stock or ReportKind.Receivables or ReportKind.Payables or ReportKind.Expenses or ReportKind.Cash;
   internal static void Check(Type contract,string method,object[] args,object target,IFeatureService features,SqliteConnectionFactory factory)
   {
    if(features==null)return;

@@ -15,7 +15,7 @@ namespace Almefen.Infrastructure.Security
     {
         static readonly string[] ReadPrefixes = { "Get", "List", "Find", "Search", "Options", "Page", "Load", "Read", "Statement", "History", "Product", "Warehouses", "Numbering", "Balance" };
 
-        public static IReadOnlyList<string> Permissions(Type contract, string method, object[] args)
+        public static IReadOnlyList<string> Permissions(Type contract, string method, params object[] args)
         {
             bool read = ReadPrefixes.Any(p => method.StartsWith(p, StringComparison.Ordinal));
             if (contract == typeof(ICatalogRepository)) return new[] { read ? "ViewCatalog" : "ManageCatalog" };

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using Almefen.Application.Contracts;
 using Almefen.Application.DTO;

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Diagnostics;
 using Almefen.Desktop.Resources;
 using Almefen.Desktop.ViewModels;

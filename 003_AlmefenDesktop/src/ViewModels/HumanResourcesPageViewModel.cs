@@ -51,7 +51,7 @@ public sealed class HumanResourcesPageViewModel : EnterprisePageViewModel
     /// Route ids are expected to carry a three-character prefix before the section name; a shorter
     /// id throws here.
     /// </summary>
-    public string Section => Route.Id[3..];
+    public string Section => Route.Id.Substring(3);
     /// <summary>
     /// Dirty compares the JSON of draft and payroll input against the captured baseline; before the
     /// first capture nothing counts as dirty.
