@@ -11,6 +11,7 @@ using Almefen.Application.DTO;
 using Almefen.Domain.BusinessRules;
 using Almefen.Domain.Entities;
 using Almefen.Domain.Enums;
+using Almefen.Desktop.Commands;
 using Almefen.Desktop.Security;
 using Almefen.Desktop.Resources;
 
@@ -89,6 +90,27 @@ public sealed class SalesEditorViewModel : ViewModelBase
     public ICommand SaveCommand { get; }
     public ICommand ValidateCommand { get; }
     public ICommand CalculateCommand { get; }
+
+    /// <summary>
+    /// Pay and print are handed in by the dialogs and may be null when no finance or printing
+    /// service is available; their commands stay disabled then. Both act on the saved document.
+    /// </summary>
+    public SalesEditorViewModel(SalesKind kind, long? id, bool pos, ISalesRepository sales, IStockRepository stock, IAppLogger logger,
+        Action<FinanceSide, long> pay, Action<SalesKind, long> print)
+    {
+        Kind = kind; this.id = id; IsPos = pos; this.sales = sales; this.stock = stock; this.logger = logger;
+        SearchCommand = new RelayCommand(async _ => await SearchAsync(), _ => IsEditable);
+        AddResultCommand = new RelayCommand(async _ => await AddResultAsync(), _ => IsEditable && SelectedResult != null);
+        AddLineCommand = new RelayCommand(_ => AddLine(), _ => IsEditable);
+        RemoveLineCommand = new RelayCommand(_ => Lines.Remove(SelectedLine), _ => IsEditable && SelectedLine != null);
+        PayCommand = new RelayCommand(_ => pay(IsPurchase ? FinanceSide.Supplier : FinanceSide.Customer, document.Id),
+            _ => pay != null && ready && !IsBusy && document.State == DocumentState.Validated && (Kind == SalesKind.Invoice || Kind == SalesKind.SupplierInvoice));
+        PrintCommand = new RelayCommand(_ => print(Kind, document.Id), _ => print != null && ready && !IsBusy && document.Id > 0);
+        AddProductCommand = AddResultCommand;
+        SaveCommand = new RelayCommand(async _ => await SaveAsync(false), _ => CanSave());
+        ValidateCommand = new RelayCommand(async _ => await SaveAsync(true), _ => CanSave());
+        CalculateCommand = new RelayCommand(_ => Calculate(), _ => IsEditable);
+    }
 
     /// <summary>
     /// Saving needs at least one line, and no line or its tracking may still be loading, so a
