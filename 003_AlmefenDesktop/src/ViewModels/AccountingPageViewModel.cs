@@ -126,7 +126,7 @@ public sealed class AccountingPageViewModel : EnterprisePageViewModel
     public ICommand PostCommand{get;}=null!; public ICommand ReverseCommand{get;}=null!; public ICommand AddLineCommand{get;}=null!; public ICommand RemoveLineCommand{get;}=null!;
     public ICommand SaveAccountCommand{get;}=null!; public ICommand NewAccountCommand{get;}=null!; public ICommand ImportCommand{get;}=null!; public ICommand CloseYearCommand{get;}=null!;
     public ICommand MatchCommand{get;}=null!; public ICommand CsvCommand{get;}=null!; public ICommand PdfCommand{get;}=null!;
-    public AccountingPageViewModel(IAccountingService service,IOrganizationService organization){this.service=service;this.organization=organization;InitializeBank();
+    public AccountingPageViewModel(Navigation.NavigationRoute route,IAccountingService service,IAppLogger logger,IOrganizationService organization):base(route,logger){this.service=service;this.organization=organization;InitializeBank();
         // Clearing the selection through the backing field avoids the setter, which would check
         // CanReplace again and overwrite the new draft with a copy.
         NewAssetCommand=new RelayCommand(_=>{if(!CanReplace())return;AssetDraft=new();selectedAsset=null;RaisePropertyChanged(nameof(SelectedAsset));Capture();});

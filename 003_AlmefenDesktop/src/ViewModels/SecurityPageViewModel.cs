@@ -89,6 +89,18 @@ public sealed class SecurityPageViewModel : PageViewModel
     public ICommand SaveCommand { get; }
     public ICommand CancelCommand { get; }
 
+    public SecurityPageViewModel(NavigationRoute route, ISecurityService security, IAppLogger logger) : base(route)
+    {
+        this.security = security; this.logger = logger; page = 1;
+        SearchCommand = new RelayCommand(ExecuteSearch, CanSearch);
+        PreviousCommand = new RelayCommand(ExecutePrevious, CanPrevious);
+        NextCommand = new RelayCommand(ExecuteNext, CanNext);
+        NewCommand = new RelayCommand(ExecuteNew, CanNew);
+        EditCommand = new RelayCommand(ExecuteEdit, CanEdit);
+        SaveCommand = new RelayCommand(ExecuteSave, CanSave);
+        CancelCommand = new RelayCommand(ExecuteCancel, CanCancel);
+    }
+
     /// <summary>
     /// Changes made while Begin or Clear fill the fields, or with no editor open, do not mark the
     /// page dirty.
