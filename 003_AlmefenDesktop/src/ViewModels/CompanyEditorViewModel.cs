@@ -201,6 +201,23 @@ namespace Almefen.Desktop.ViewModels
             return draft;
         }
 
+        /// <summary>
+        /// Builds the draft and applies the company rules; the field named by the first failure
+        /// gets the error text, and false is returned.
+        /// </summary>
+        public bool ValidateInformation()
+        {
+            foreach (var field in Fields) { field.Error = ""; }
+            try { Almefen.Domain.BusinessRules.CompanyRules.Validate(BuildDraft()); Status = ""; return true; }
+            catch (System.ArgumentException ex)
+            {
+                var field = Fields.FirstOrDefault(f => f.Key == ex.Message);
+                if (field != null) { field.Error = Resources.Text.Get("CompanyFieldInvalid"); }
+                Status = Resources.Text.Get("CompanyFieldInvalid");
+                return false;
+            }
+        }
+
         public async System.Threading.Tasks.Task<bool> SaveAsync(InitialCompanySetup setup = null)
         {
             // Returns false without saving while busy or when validation fails.
