@@ -4,7 +4,7 @@ using Almefen.Desktop.ViewModels;
 
 namespace Almefen.Desktop.Views;
 
-public partial class StockOperationWindow
+public partial class StockOperationWindow : Window
 {
     /// <summary>
     /// The view model arrives through DataContext after construction, so load and the busy and
@@ -29,7 +29,7 @@ public partial class StockOperationWindow
     private void CloseEditor(object? sender, EventArgs args) => Close();
 }
 
-public partial class StockTrackingWindow
+public partial class StockTrackingWindow : Window
 {
     public StockTrackingWindow()
     {
