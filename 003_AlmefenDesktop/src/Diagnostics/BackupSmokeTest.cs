@@ -62,7 +62,7 @@ internal static class BackupSmokeTest
     public static async Task VerifyReplacementAsync(IBackupService service,IApplicationPaths paths)
     {
         string archive=service.History().First(record=>record.Status=="Success").Path;
-        RestorePreparation preparation=await Task.Run(()=>service.PrepareRestore(archive));
+        RestorePreparation preparation=await Task.Run(()=>service.PrepareRestore(archive,null));
         // The safety backup has to exist both before and after recovery; recovery must not move or
         // delete it.
         Require(File.Exists(preparation.SafetyBackup),"Safety backup was not retained.");

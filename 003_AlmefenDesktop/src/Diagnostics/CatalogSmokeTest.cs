@@ -24,7 +24,7 @@ internal static class CatalogSmokeTest
         // A "BOX" unit is added up front so the packaging tab can convert from it later; "PCE" is
         // expected to exist already.
         repository.SaveLookup(CatalogLookupKind.Unit,new CatalogLookup{Code="BOX",Name="Carton de vérification"});
-        var editor=new ProductEditorViewModel(repository,company,logger,workspace);await editor.LoadAsync();
+        var editor=new ProductEditorViewModel(repository,company,logger,workspace,null);await editor.LoadAsync();
         Require(editor.IsEditable,"Product editor did not load: "+editor.Status);
         editor.SelectedUnit=editor.Units.Single(unit=>unit.Code=="PCE");
         editor.SetValue("Reference","UI-P01");editor.SetValue("Designation","Chemise de vérification");

@@ -55,7 +55,7 @@ internal static class EnterpriseModuleSmokeTest
         // pages in landscape layout.
         notes.Policies="Comptes établis en DZD. Les immobilisations sont amorties selon la méthode linéaire. "+string.Join(" ",Enumerable.Repeat("La direction vérifie les estimations et présente les informations significatives dans l’annexe.",35));
         app.Accounting.SaveNotes(notes);
-        EnterpriseExport.Write(Path.Combine(directory,"enterprise-notes.pdf"),"Annexe aux états financiers",["Rubrique","Informations"],[["Méthodes comptables",notes.Policies]],landscape:true);
+        EnterpriseExport.Write(Path.Combine(directory,"enterprise-notes.pdf"),"Annexe aux états financiers",["Rubrique","Informations"],[["Méthodes comptables",notes.Policies]],pdf:true);
         app.Agenda.Save(new AgendaItem{Title="Réunion commerciale",Due=DateTime.Today.AddHours(15),Start=DateTime.Today.AddHours(14),
             ReminderAt=DateTime.Today.AddHours(13),Shared=true,Location="Agence Alger"});
         var company=app.Company.Get(); company.NIF="123456789012345"; company.NIN="123456789012345678"; app.Company.Save(company);
@@ -83,7 +83,7 @@ internal static class EnterpriseModuleSmokeTest
         // Logout happens right after posting, so company B's session is closed before snapshots
         // are taken through app.Organization.
         accountingB.Post(postedB.Id,postedB.Revision); securityB.Logout();
-        var snapshotA=app.Organization.CaptureFinancialSnapshot(app.Organization.CurrentCompanyId,DateTime.Today.Year);
+        var snapshotA=app.Organization.CaptureFinancialSnapshot(app.Organization.CurrentCompanyId,DateTime.Today.Year,"admin","Test1234");
         // Company A is captured in the current session, while company B needs explicit credentials
         // because it is a separate database.
         var snapshotB=app.Organization.CaptureFinancialSnapshot(companyB.Id,DateTime.Today.Year,"admin","Test1234");

@@ -368,7 +368,7 @@ namespace Almefen.Desktop.Diagnostics
         {
             // Queuing an empty action at ApplicationIdle priority completes only after pending
             // layout and render work, so captures show the finished frame.
-            return Application.Current.Dispatcher.InvokeAsync(
+            return System.Windows.Application.Current.Dispatcher.InvokeAsync(
                 () => { },
                 DispatcherPriority.ApplicationIdle).Task;
         }

@@ -145,7 +145,7 @@ namespace Almefen.Desktop.Diagnostics
 
         private static Task Idle()
         {
-            return Application.Current.Dispatcher.InvokeAsync(
+            return System.Windows.Application.Current.Dispatcher.InvokeAsync(
                 () => { },
                 DispatcherPriority.ApplicationIdle).Task;
         }
