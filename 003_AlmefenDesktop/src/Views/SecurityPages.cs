@@ -5,7 +5,7 @@ using Almefen.Desktop.ViewModels;
 
 namespace Almefen.Desktop.Views;
 
-public partial class SecurityPage
+public partial class SecurityPage : System.Windows.Controls.UserControl
 {
     public SecurityPage()
     {
