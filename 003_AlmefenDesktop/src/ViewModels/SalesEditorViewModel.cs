@@ -106,7 +106,7 @@ public sealed class SalesEditorViewModel : ViewModelBase
         PayCommand = new RelayCommand(_ => pay(IsPurchase ? FinanceSide.Supplier : FinanceSide.Customer, document.Id),
             _ => pay != null && ready && !IsBusy && document.State == DocumentState.Validated && (Kind == SalesKind.Invoice || Kind == SalesKind.SupplierInvoice));
         PrintCommand = new RelayCommand(_ => print(Kind, document.Id), _ => print != null && ready && !IsBusy && document.Id > 0);
-        AddProductCommand = AddResultCommand;
+        AddProductCommand = new RelayCommand(async p => { SelectedResult = p as SalesProduct ?? SelectedResult; await AddResultAsync(); }, _ => IsEditable);
         SaveCommand = new RelayCommand(async _ => await SaveAsync(false), _ => CanSave());
         ValidateCommand = new RelayCommand(async _ => await SaveAsync(true), _ => CanSave());
         CalculateCommand = new RelayCommand(_ => Calculate(), _ => IsEditable);
