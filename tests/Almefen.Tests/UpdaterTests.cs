@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Reflection;
+using Almefen.Licensing.Updates;
 using Xunit;
 
 namespace Almefen.Tests;
@@ -32,6 +34,30 @@ public class UpdaterTests
             File.WriteAllText(Path.Combine(root, "manifest.json"), "{}");
             Assert.Equal(2, Run("--install", Path.Combine(root, "install"), Path.Combine(root, "data"), Path.Combine(root, "package"), "0", "0"));
             Assert.True(File.Exists(Path.Combine(root, "update-error.txt")));
+        }
+        finally { Directory.Delete(root, true); }
+    }
+
+    [Theory]
+    [InlineData("../evil.dll", true)]
+    [InlineData("readme.txt", true)]
+    [InlineData("Almefen.Desktop.exe", false)]
+    public void PackageWithAnEscapingEntryMissingProgramsOrAWrongHashIsRefusedBeforeWriting(string entry, bool signedHash)
+    {
+        string root = Path.Combine(Path.GetTempPath(), "Almefen-Test-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(root);
+        try
+        {
+            string zip = Path.Combine(root, "package.zip"), stage = Path.Combine(root, "stage");
+            using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+            {
+                using (var writer = new StreamWriter(archive.CreateEntry(entry).Open())) writer.Write("x");
+                using (var writer = new StreamWriter(archive.CreateEntry("Almefen.Updater.exe").Open())) writer.Write("x");
+            }
+            var manifest = new UpdateManifest { Version = "1.0.1", Size = new FileInfo(zip).Length, Sha256 = signedHash ? UpdateContract.Hash(zip) : new string('0', 64) };
+            Assert.Equal("UpdateInvalid", Assert.Throws<InvalidDataException>(() => UpdateInstaller.Extract(zip, stage, manifest)).Message);
+            Assert.False(Directory.Exists(stage));
+            Assert.False(File.Exists(Path.Combine(root, "evil.dll")));
         }
         finally { Directory.Delete(root, true); }
     }
