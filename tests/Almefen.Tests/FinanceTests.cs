@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Almefen.Application.Contracts;
 using Almefen.Application.DTO;
-using Almefen.Domain.Entities;
 using Almefen.Infrastructure.Repositories;
 using Xunit;
 
@@ -19,15 +18,8 @@ public class FinanceTests
         var w = s.Workspace;
         s.Stock.Adjust(s.Request(s.Main, 5m));
         long user = w.Security.Current.Id;
-        var customer = w.Secured<IPartnerRepository>(new PartnerRepository(w.Sqlite))
-            .Save(new TradingPartner { Kind = PartnerKind.Customer, Code = "C-001", Name = "Client" });
-        var sales = w.Secured<ISalesRepository>(new SalesRepository(w.Sqlite));
-        var draft = sales.NewDraft(SalesKind.Invoice);
-        draft.CustomerId = customer.Id; draft.UserId = user; draft.WarehouseId = s.Main;
-        var product = sales.FindProducts("S-001", SalesKind.Invoice).Single();
-        draft.Lines.Add(new SalesLine { ProductVariantId = product.VariantId, UnitId = product.UnitId, Quantity = 1m, UnitPrice = 100m, TaxRate = 19m });
-        draft = sales.Save(Key(), draft);
-        sales.Validate(Key(), SalesKind.Invoice, draft.Id, draft.Revision, user);
+        var draft = s.Sales.Save(Key(), s.Draft(SalesKind.Invoice, "C-001", "Client", (1m, 100m, 19m)));
+        s.Sales.Validate(Key(), SalesKind.Invoice, draft.Id, draft.Revision, user);
 
         var finance = w.Secured<IFinanceRepository>(new FinanceRepository(w.Sqlite, w.Paths) { Features = w.Features });
         var options = finance.Options();
@@ -36,7 +28,7 @@ public class FinanceTests
         var cash = finance.Options().Methods.Single(m => m.Code == "CASH").Id;
         PaymentRequest Payment(decimal amount) => new()
         {
-            OperationKey = Key(), Side = FinanceSide.Customer, PartyId = customer.Id, UserId = user, PaymentMethodId = cash,
+            OperationKey = Key(), Side = FinanceSide.Customer, PartyId = draft.CustomerId, UserId = user, PaymentMethodId = cash,
             CashSessionId = session, Date = options.Today, Amount = amount, Reference = "PAY",
             Allocations = { new PaymentPart { InvoiceId = draft.Id, Amount = amount } }
         };

@@ -1,10 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
-using Almefen.Application.Contracts;
 using Almefen.Application.DTO;
-using Almefen.Domain.Entities;
-using Almefen.Infrastructure.Repositories;
 using Almefen.Infrastructure.Printing;
 using Xunit;
 
@@ -35,15 +32,8 @@ public class PrintingTests
         using var s = new StockTests.Stocked();
         var w = s.Workspace;
         long user = w.Security.Current.Id;
-        var customer = w.Secured<IPartnerRepository>(new PartnerRepository(w.Sqlite))
-            .Save(new TradingPartner { Kind = PartnerKind.Customer, Code = "C-001", Name = "Client Alger" });
-        var sales = w.Secured<ISalesRepository>(new SalesRepository(w.Sqlite));
-        var draft = sales.NewDraft(SalesKind.Quote);
-        draft.CustomerId = customer.Id; draft.UserId = user; draft.WarehouseId = s.Main;
-        var product = sales.FindProducts("S-001", SalesKind.Quote).Single();
-        draft.Lines.Add(new SalesLine { ProductVariantId = product.VariantId, UnitId = product.UnitId, Quantity = 2m, UnitPrice = 50m, TaxRate = 19m });
-        draft.Lines.Add(new SalesLine { ProductVariantId = product.VariantId, UnitId = product.UnitId, Quantity = 1m, UnitPrice = 10m, TaxRate = 9m });
-        draft = sales.Save(Guid.NewGuid().ToString("N"), draft);
+        var sales = s.Sales;
+        var draft = sales.Save(Guid.NewGuid().ToString("N"), s.Draft(SalesKind.Quote, "C-001", "Client Alger", (2m, 50m, 19m), (1m, 10m, 9m)));
         sales.Validate(Guid.NewGuid().ToString("N"), SalesKind.Quote, draft.Id, draft.Revision, user);
         var document = sales.Get(SalesKind.Quote, draft.Id);
 

@@ -2,9 +2,7 @@ using System;
 using System.Linq;
 using Almefen.Application.Contracts;
 using Almefen.Application.DTO;
-using Almefen.Domain.Entities;
 using Almefen.Domain.Enums;
-using Almefen.Infrastructure.Repositories;
 using Xunit;
 
 namespace Almefen.Tests;
@@ -13,16 +11,8 @@ public class SalesTests
 {
     static string Key() => Guid.NewGuid().ToString("N");
 
-    static SalesDocument Quote(StockTests.Stocked s, ISalesRepository sales, decimal quantity)
-    {
-        var customer = s.Workspace.Secured<IPartnerRepository>(new PartnerRepository(s.Workspace.Sqlite))
-            .Save(new TradingPartner { Kind = PartnerKind.Customer, Code = "C-001", Name = "Client" });
-        var draft = sales.NewDraft(SalesKind.Quote);
-        draft.CustomerId = customer.Id; draft.UserId = s.Workspace.Security.Current.Id; draft.WarehouseId = s.Main;
-        var product = sales.FindProducts("S-001", SalesKind.Quote).Single();
-        draft.Lines.Add(new SalesLine { ProductVariantId = product.VariantId, UnitId = s.Product.Product.UnitId, Quantity = quantity, UnitPrice = 20.125m, TaxRate = 19m });
-        return sales.Save(Key(), draft);
-    }
+    static SalesDocument Quote(StockTests.Stocked s, ISalesRepository sales, decimal quantity) =>
+        sales.Save(Key(), s.Draft(SalesKind.Quote, "C-001", "Client", (quantity, 20.125m, 19m)));
 
     static long Convert(ISalesRepository sales, long user, SalesKind kind, long id, SalesKind target, decimal quantity)
     {
@@ -36,7 +26,7 @@ public class SalesTests
     public void QuoteIsPricedValidatedAndFrozen()
     {
         using var s = new StockTests.Stocked();
-        var sales = s.Workspace.Secured<ISalesRepository>(new SalesRepository(s.Workspace.Sqlite));
+        var sales = s.Sales;
         var quote = Quote(s, sales, 3m);
         Assert.Equal(60.38m, quote.Subtotal);
         Assert.Equal(71.85m, quote.Total);
@@ -52,7 +42,7 @@ public class SalesTests
     {
         using var s = new StockTests.Stocked();
         s.Stock.Adjust(s.Request(s.Main, 10m));
-        var sales = s.Workspace.Secured<ISalesRepository>(new SalesRepository(s.Workspace.Sqlite));
+        var sales = s.Sales;
         long user = s.Workspace.Security.Current.Id;
         var quote = Quote(s, sales, 3m);
         sales.Validate(Key(), SalesKind.Quote, quote.Id, quote.Revision, user);

@@ -16,12 +16,31 @@ public class StockTests
         public readonly IStockRepository Stock;
         public readonly CatalogRecord Product;
         public readonly long Main;
+        public readonly ISalesRepository Sales;
         public Stocked()
         {
             var catalog = Workspace.Secured<ICatalogRepository>(new CatalogRepository(Workspace.Sqlite, Workspace.Paths));
             Product = catalog.Save(CatalogTests.NewProduct(catalog, "S-001"));
             Stock = Workspace.Secured<IStockRepository>(new StockRepository(Workspace.Sqlite));
             Main = Stock.SaveWarehouse(new Warehouse { Code = "MAIN", Name = "Principal", IsDefault = true }).Id;
+            Sales = Workspace.Secured<ISalesRepository>(new SalesRepository(Workspace.Sqlite));
+        }
+        /// <summary>
+        /// An unsaved draft of the kind for a new partner (a supplier for purchase kinds), by the
+        /// signed-in user in Main, with one S-001 line per (quantity, price, tax rate).
+        /// </summary>
+        public SalesDocument Draft(SalesKind kind, string partnerCode, string partnerName, params (decimal Quantity, decimal Price, decimal TaxRate)[] lines)
+        {
+            bool purchase = DocumentKinds.IsPurchase(kind);
+            long partner = Workspace.Secured<IPartnerRepository>(new PartnerRepository(Workspace.Sqlite))
+                .Save(new TradingPartner { Kind = purchase ? PartnerKind.Supplier : PartnerKind.Customer, Code = partnerCode, Name = partnerName }).Id;
+            var draft = Sales.NewDraft(kind);
+            if (purchase) draft.SupplierId = partner; else draft.CustomerId = partner;
+            draft.UserId = Workspace.Security.Current.Id; draft.WarehouseId = Main;
+            var product = Sales.FindProducts("S-001", kind).Single();
+            foreach (var line in lines)
+                draft.Lines.Add(new SalesLine { ProductVariantId = product.VariantId, UnitId = product.UnitId, Quantity = line.Quantity, UnitPrice = line.Price, TaxRate = line.TaxRate });
+            return draft;
         }
         public StockRequest Request(long warehouse, decimal quantity, long? to = null) => new()
         {
