@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using Almefen.Application.Contracts;
 using Almefen.Infrastructure.Files;
+using Almefen.Infrastructure.Repositories;
 using Almefen.Infrastructure.Logging;
 using Almefen.Infrastructure.SQLite;
 using Almefen.Infrastructure.SQLite.Migrations;
@@ -16,6 +18,16 @@ public class StartupTests
         using var workspace = new Workspace();
         Assert.Equal("admin", workspace.Security.Current.Username);
         Assert.Equal(1, new DatabaseMigrator(workspace.Sqlite, workspace.Paths, workspace.Logger).Initialize("1.0.0"));
+    }
+
+    [Fact]
+    public void FirstRunCreatesTheCompanyThroughTheSecuredRepositoryOnceOnly()
+    {
+        using var workspace = new Workspace(login: false);
+        var company = workspace.Secured<ICompanyRepository>(new CompanyRepository(workspace.Sqlite, workspace.Paths));
+        Assert.Equal("CompanyConflict", Assert.ThrowsAny<Exception>(() => company.Initialize(Workspace.Setup)).Message);
+        Assert.Equal("SecurityDenied", Assert.Throws<UnauthorizedAccessException>(() => company.Save(company.Get())).Message);
+        Assert.True(workspace.Security.Login("admin", "Test1234"));
     }
 
     [Theory]

@@ -32,14 +32,16 @@ public sealed class Workspace : IDisposable
         Sqlite.AuditUser = () => Security.ActorId;
         Sqlite.AuditActor = () => Security.ActorName;
         new StartupService(Paths, Logger, new DatabaseMigrator(Sqlite, Paths, Logger)).Initialize("1.0.0");
-        new CompanyRepository(Sqlite, Paths).Initialize(new InitialCompanySetup
-        {
-            Company = new() { LegalName = "Société TEST", Currency = "DZD", CurrencyDecimals = 2,
-                TimeZoneId = "Africa/Algiers", ActivityProfile = "general", TaxEnabled = true, DefaultTaxRate = 19m },
-            Username = "admin", DisplayName = "Admin TEST", Password = "Test1234"
-        });
+        Secured<ICompanyRepository>(new CompanyRepository(Sqlite, Paths)).Initialize(Setup);
         if (login && !Security.Login("admin", "Test1234")) throw new InvalidOperationException("login failed");
     }
+
+    public static InitialCompanySetup Setup => new InitialCompanySetup
+    {
+        Company = new() { LegalName = "Société TEST", Currency = "DZD", CurrencyDecimals = 2,
+            TimeZoneId = "Africa/Algiers", ActivityProfile = "general", TaxEnabled = true, DefaultTaxRate = 19m },
+        Username = "admin", DisplayName = "Admin TEST", Password = "Test1234"
+    };
 
     public T Secured<T>(T repository) where T : class => SecuredRepository<T>.Wrap(repository, Security, Features);
 

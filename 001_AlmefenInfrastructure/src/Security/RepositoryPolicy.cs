@@ -1,7 +1,8 @@
 /*
  * Lists the permission codes a repository call demands. Reading methods need the View code of
  * their area; any other method needs its Manage code. Sales calls on a purchase kind use the
- * purchase codes, and partner calls on a supplier use the supplier codes.
+ * purchase codes, and partner calls on a supplier use the supplier codes. The company's Initialize
+ * demands nothing: no user exists before it, and it refuses itself once one does.
  */
 using System;
 using System.Collections.Generic;
@@ -21,7 +22,7 @@ namespace Almefen.Infrastructure.Security
             if (contract == typeof(ICatalogRepository)) return new[] { read ? "ViewCatalog" : "ManageCatalog" };
             if (contract == typeof(IStockRepository)) return new[] { read ? "ViewStock" : "ManageStock" };
             if (contract == typeof(IReportRepository)) return new[] { "ViewReports" };
-            if (contract == typeof(ICompanyRepository)) return read ? new string[0] : new[] { "EditSettings" };
+            if (contract == typeof(ICompanyRepository)) return read || method == "Initialize" ? new string[0] : new[] { "EditSettings" };
             if (contract == typeof(IFinanceRepository)) return new[] { read ? "ViewFinance" : method.IndexOf("Session", StringComparison.Ordinal) >= 0 ? "ManageCash" : method == "Spend" || method.IndexOf("Expense", StringComparison.Ordinal) >= 0 ? "ManageExpenses" : "ManagePayments" };
             if (contract == typeof(ISalesRepository))
             {
