@@ -103,8 +103,8 @@ public sealed class AccountingPageViewModel : EnterprisePageViewModel
     public string LedgerAccount{get;set;}=""; public string MatchingIds{get;set;}=""; public string MatchingCode{get;set;}="";
     public string ReverseReason{get;set;}="";
     public string? StatementKind{get;set;}="balance";
-    public IReadOnlyList<string> Journals{get;}=new[]{"OD","AC","AN","VT","AT","BQ","RF"};
-    public IReadOnlyList<string> StatementKinds{get;}=new[]{"balance","income","cash"};
+    public IReadOnlyList<string> Journals{get;}=new[]{"OD","AC","AN","VE","CA","BQ","PA"};
+    public IReadOnlyList<string> StatementKinds{get;}=new[]{"balance","income","cashflow"};
     public IReadOnlyList<KeyValuePair<string,string>> StatementOptions=>StatementKinds.Select(k=>new KeyValuePair<string,string>(k,Text.Get("AccountingStatement_"+k))).ToArray();
     public int Tab{get;set;} // 0 comptes, 1 écritures, 2 balance, 3 grand livre
     /// <summary>
@@ -162,7 +162,7 @@ public sealed class AccountingPageViewModel : EnterprisePageViewModel
         // without calling the service.
         CloseYearCommand=new RelayCommand(_=>Run(()=>{if(IsDirty)throw new InvalidOperationException("InventorySaveOrCancel");if(MessageBox.Show(Text.Get("AccountingCloseConfirm"),Text.Get("ApplicationName"),MessageBoxButton.YesNo,MessageBoxImage.Warning)!=MessageBoxResult.Yes)return;service.CloseYear(Year);Reload();}));
         MatchCommand=new RelayCommand(_=>Run(()=>{var ids=MatchingIds.Split([',',';',' ']).Where(x=>!string.IsNullOrWhiteSpace(x)).Select(x=>long.Parse(x,CultureInfo.InvariantCulture)).ToArray();service.Match(ids,MatchingCode);Reload();}));
-        CsvCommand=new RelayCommand(_=>Run(()=>Export(false)));PdfCommand=new RelayCommand(_=>Run(()=>Export(true)));}
+        CsvCommand=new RelayCommand(_=>Run(()=>Export(false)));PdfCommand=new RelayCommand(_=>Run(()=>Export(true)));Run(Reload);}
     /// <summary>
     /// Reload replaces every list under Loading so that the selection setters ignore the reset
     /// bindings; selections are then re-found by Id or Code in the new lists, and Capture runs last
