@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using Almefen.Application.DTO;
+using Almefen.Infrastructure.Reports;
 using Almefen.Infrastructure.Repositories;
 using Xunit;
 
@@ -13,7 +16,9 @@ public class EnterpriseTests
     {
         using var w = new Workspace();
         var accounting = new AccountingService(w.Sqlite, w.Security, w.Features);
-        Assert.NotNull(accounting.Accounts());
+        var posting = accounting.Accounts().Where(a => a.Posting && !a.Archived).Select(a => a.Code).ToArray();
+        Assert.Subset(new HashSet<string>(posting), new HashSet<string> { "530", "512", "700", "411", "4457", "401", "600", "4456", "628",
+            "218", "281", "404", "681", "462", "752", "652", "631", "635", "638", "438", "431", "442", "421", "425", "427", "120", "129" });
         var notes = new AccountingNotesRecord { Year = 2026, Policies = "Coût historique", Commitments = "", RelatedParties = "", Events = "", Other = "" };
         Assert.Equal("LicenseProRequired", Assert.Throws<UnauthorizedAccessException>(() => accounting.SaveNotes(notes)).Message);
     }
@@ -36,5 +41,19 @@ public class EnterpriseTests
         Assert.Empty(organization.Branches());
         Assert.Equal("LicenseProRequired", Assert.Throws<UnauthorizedAccessException>(() =>
             organization.SaveBranch(new BranchRecord { Code = "B-01", Name = "Agence Oran", Kind = "Agence", Address = "", Registration = "" })).Message);
+    }
+
+    [Fact]
+    public void FiscalFormDraftListsTheFieldsOfItsFormAndPrefillsIdentityAndBooks()
+    {
+        using var w = new Workspace();
+        var accounting = new AccountingService(w.Sqlite, w.Security, w.Features);
+        var draft = accounting.PrepareFiscalForm("G2", 2025);
+        Assert.Equal(OfficialFiscalPdf.Fields("G2").Select(f => f.Name), draft.Fields.Select(f => f.Name));
+        Assert.Equal("Société TEST", draft.Fields.Single(f => f.Name == "LegalName").Value);
+        Assert.Equal("0.00", draft.Fields.Single(f => f.Name == "totalgnp").Value);
+        Assert.Contains(accounting.FiscalControls(draft), c => c.Code == "FiscalNifRequired" && !c.Passed);
+        Assert.All(draft.Fields.Where(f => f.Page > 1), f => Assert.NotEmpty(f.Value));
+        Assert.Equal("LicenseProRequired", Assert.Throws<UnauthorizedAccessException>(() => accounting.PreviewFiscalForm(draft)).Message);
     }
 }

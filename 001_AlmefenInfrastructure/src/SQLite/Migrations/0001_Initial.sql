@@ -1585,3 +1585,21 @@ INSERT INTO PaymentMethod(Code, Name, AffectsCashRegister, CreatedAt, UpdatedAt)
     ('WIRE', 'Virement', 0, strftime('%Y-%m-%dT%H:%M:%S', 'now') || '.0000000Z', strftime('%Y-%m-%dT%H:%M:%S', 'now') || '.0000000Z');
 INSERT INTO CashRegister(Code, Name, CreatedAt, UpdatedAt) VALUES ('CAISSE', 'Caisse principale', strftime('%Y-%m-%dT%H:%M:%S', 'now') || '.0000000Z', strftime('%Y-%m-%dT%H:%M:%S', 'now') || '.0000000Z');
 INSERT INTO ExpenseCategory(Name, CreatedAt, UpdatedAt) VALUES ('Divers', strftime('%Y-%m-%dT%H:%M:%S', 'now') || '.0000000Z', strftime('%Y-%m-%dT%H:%M:%S', 'now') || '.0000000Z');
+
+-- Every posting the program makes needs its accounts in the chart (AccountingService.SaveCore), so a
+-- new database starts with the SCF accounts that the sales, purchase, finance, asset, payroll and
+-- closing postings name.
+INSERT INTO AccountingAccount(Code, Name) VALUES
+    ('120', 'Résultat de l''exercice (bénéfice)'), ('129', 'Résultat de l''exercice (perte)'),
+    ('218', 'Autres immobilisations corporelles'), ('281', 'Amortissements des immobilisations corporelles'),
+    ('401', 'Fournisseurs de stocks et services'), ('404', 'Fournisseurs d''immobilisations'),
+    ('411', 'Clients'), ('421', 'Personnel, rémunérations dues'), ('425', 'Personnel, avances et acomptes accordés'),
+    ('427', 'Personnel, oppositions'), ('431', 'Sécurité sociale'), ('438', 'Organismes sociaux, charges à payer'),
+    ('442', 'État, impôts et taxes recouvrables sur des tiers'), ('4456', 'Taxes sur le chiffre d''affaires déductibles'),
+    ('4457', 'Taxes sur le chiffre d''affaires collectées'), ('462', 'Créances sur cessions d''immobilisations'),
+    ('512', 'Banques, comptes courants'), ('530', 'Caisse'), ('600', 'Achats de marchandises vendues'),
+    ('628', 'Services extérieurs divers'), ('631', 'Rémunérations du personnel'),
+    ('635', 'Cotisations aux organismes sociaux'), ('638', 'Autres charges de personnel'),
+    ('652', 'Moins-values sur sorties d''actifs immobilisés non financiers'),
+    ('681', 'Dotations aux amortissements, provisions et pertes de valeur — actifs non courants'),
+    ('700', 'Ventes de marchandises'), ('752', 'Plus-values sur sorties d''actifs immobilisés non financiers');
