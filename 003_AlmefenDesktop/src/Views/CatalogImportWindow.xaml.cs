@@ -18,5 +18,11 @@ namespace Almefen.Desktop.Views
         }
 
         private void CloseWindow(object sender, RoutedEventArgs args) { Close(); }
+
+        private async void ChooseSheet(object sender, RoutedEventArgs args)
+        {
+            var dialog = new Microsoft.Win32.OpenFileDialog { Filter = "CSV, XLSX|*.csv;*.xlsx" };
+            if (dialog.ShowDialog(this) == true && DataContext is CatalogImportViewModel value) await value.LoadAsync(dialog.FileName);
+        }
     }
 }

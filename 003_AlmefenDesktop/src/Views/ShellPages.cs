@@ -14,3 +14,23 @@ public partial class UpdatesPage : UserControl { public UpdatesPage() => Initial
 public partial class CompanyPage : UserControl { public CompanyPage() => InitializeComponent(); }
 public partial class FinancePage : UserControl { public FinancePage() => InitializeComponent(); }
 public partial class AgendaPage : UserControl { public AgendaPage() => InitializeComponent(); }
+public partial class ProductCatalogPage : UserControl { public ProductCatalogPage() => InitializeComponent(); }
+public partial class PartnerPage : UserControl { public PartnerPage() => InitializeComponent(); }
+public partial class StockPage : UserControl { public StockPage() => InitializeComponent(); }
+public partial class WarehousePage : UserControl { public WarehousePage() => InitializeComponent(); }
+public partial class StockTrackingPage : UserControl { public StockTrackingPage() => InitializeComponent(); }
+public partial class InventoryPage : UserControl { public InventoryPage() => InitializeComponent(); }
+public partial class SalesPage : UserControl { public SalesPage() => InitializeComponent(); }
+public partial class SalesNumberingPage : UserControl { public SalesNumberingPage() => InitializeComponent(); }
+public partial class PurchasePricesPage : UserControl { public PurchasePricesPage() => InitializeComponent(); }
+public partial class PrintingPage : UserControl { public PrintingPage() => InitializeComponent(); }
+
+/// <summary>Input errors in the lookup form reach the page through InputValidationBridge, as in ProductWindow.</summary>
+public partial class CatalogLookupPage : UserControl
+{
+    public CatalogLookupPage()
+    {
+        InitializeComponent();
+        InputValidationBridge.Attach(this, () => DataContext as Almefen.Desktop.ViewModels.IInputValidationState);
+    }
+}
