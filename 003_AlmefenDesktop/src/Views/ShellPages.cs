@@ -34,3 +34,8 @@ public partial class CatalogLookupPage : UserControl
         InputValidationBridge.Attach(this, () => DataContext as Almefen.Desktop.ViewModels.IInputValidationState);
     }
 }
+public partial class AccountingPage : UserControl { public AccountingPage() => InitializeComponent(); }
+public partial class FiscalFormPage : UserControl { public FiscalFormPage() => InitializeComponent(); }
+public partial class HumanResourcesPage : UserControl { public HumanResourcesPage() => InitializeComponent(); }
+public partial class CnasDeclarationPage : UserControl { public CnasDeclarationPage() => InitializeComponent(); }
+public partial class OrganizationPage : UserControl { public OrganizationPage() => InitializeComponent(); }
