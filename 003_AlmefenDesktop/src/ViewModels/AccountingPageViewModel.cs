@@ -127,6 +127,7 @@ public sealed class AccountingPageViewModel : EnterprisePageViewModel
     public ICommand SaveAccountCommand{get;}=null!; public ICommand NewAccountCommand{get;}=null!; public ICommand ImportCommand{get;}=null!; public ICommand CloseYearCommand{get;}=null!;
     public ICommand MatchCommand{get;}=null!; public ICommand CsvCommand{get;}=null!; public ICommand PdfCommand{get;}=null!;
     public AccountingPageViewModel(Navigation.NavigationRoute route,IAccountingService service,IAppLogger logger,IOrganizationService organization):base(route,logger){this.service=service;this.organization=organization;InitializeBank();
+        Tab=Array.IndexOf(new[]{"accounts","entries","balance","ledger","statements","closing","assets","notes","bank"},route.Id.Substring(11)); // the route's section after "accounting/"
         // Clearing the selection through the backing field avoids the setter, which would check
         // CanReplace again and overwrite the new draft with a copy.
         NewAssetCommand=new RelayCommand(_=>{if(!CanReplace())return;AssetDraft=new();selectedAsset=null;RaisePropertyChanged(nameof(SelectedAsset));Capture();});
