@@ -23,6 +23,10 @@ public class BackupTests
             var inspection = backup.Inspect(created.Path, "Une phrase de passe");
             Assert.Equal("Société TEST", inspection.Company);
             Assert.ThrowsAny<Exception>(() => backup.Inspect(created.Path, "mauvais"));
+            string existing = Path.Combine(archives, "existing.zip");
+            File.WriteAllText(existing, "garder");
+            Assert.ThrowsAny<IOException>(() => BackupEncryption.Decrypt(created.Path, existing, "Une phrase de passe"));
+            Assert.Equal("garder", File.ReadAllText(existing));
 
             var plain = backup.Create(archives, null);
             string restored = Path.Combine(archives, "restored");

@@ -66,9 +66,10 @@ namespace Almefen.Infrastructure.Backup
                 throw new InvalidDataException("BackupInvalid");
             // BouncyCastle reports a tag mismatch from DoFinal as InvalidCipherTextException, and
             // plaintext already written must then be deleted.
+            var existed=File.Exists(output);
             try { Transform(input,output,password,header,false); }
-            catch(InvalidCipherTextException) { if(File.Exists(output)) File.Delete(output); throw new InvalidDataException("BackupAuthenticationFailed"); }
-            catch { if(File.Exists(output)) File.Delete(output); throw; }
+            catch(InvalidCipherTextException) { if(!existed&&File.Exists(output)) File.Delete(output); throw new InvalidDataException("BackupAuthenticationFailed"); }
+            catch { if(!existed&&File.Exists(output)) File.Delete(output); throw; }
         }
         private static void Transform(string input,string output,string password,byte[] header,bool encrypt)
         {
