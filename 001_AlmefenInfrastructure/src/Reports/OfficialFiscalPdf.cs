@@ -101,9 +101,9 @@ public static class OfficialFiscalPdf {
                     while (string.IsNullOrEmpty(owner.Elements.GetString("/T")) && owner.Elements.GetValue("/Parent")!=null) owner=Dictionary(owner.Elements.GetValue("/Parent"));
                     var name=owner.Elements.GetString("/T"); string value;
                     if (!values.TryGetValue(name,out value)) throw new InvalidDataException("FiscalFieldInvalid");
-                    // A child widget loses its own /V, which leaves the value set on the field by
-                    // SetFields; a standalone widget carries the value itself.
-                    if (widget.Elements.GetValue("/Parent")!=null) widget.Elements.Remove("/V"); else widget.Elements.SetString("/V",value);
+                    // A child widget without its own name loses its own /V, which leaves the value
+                    // set on the field by SetFields; a named or standalone widget carries the value itself.
+                    if (owner!=widget) widget.Elements.Remove("/V"); else widget.Elements.SetString("/V",value);
                     widget.Elements.Remove("/AA");
                     var rect=widget.Elements.GetRectangle("/Rect");
                     if (rect.Width<=0 || rect.Height<=0) continue;
