@@ -137,6 +137,8 @@ namespace Almefen.Infrastructure.Repositories
                 // makes the count differ.
                 BankStatementLine[] selectedBank = r.Statement.Lines.Where(l => bankLines.Contains(l.Id) && l.Match == "").ToArray();
                 LedgerRow[] selectedBook = r.BookLines.Where(l => bookLines.Contains(l.Id) && l.Match == "").ToArray();
+                // A book line matched on any statement, including a later one, cannot be matched again.
+                if (bookLines.Any(x => N(c, t, "SELECT COUNT(*) FROM BankMatchedBook WHERE LineId=@p0", x) > 0)) throw new ArgumentException("BankMatchInvalid");
                 // Bank amounts must equal the book debit minus credit, e.g. bank lines +300 and
                 // -50 match one book line with debit 250.
                 if (selectedBank.Length != bankLines.Count || selectedBook.Length != bookLines.Count || selectedBank.Sum(l => l.Amount) != selectedBook.Sum(l => l.Debit - l.Credit)) throw new ArgumentException("BankMatchInvalid");
