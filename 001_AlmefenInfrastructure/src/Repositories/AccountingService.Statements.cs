@@ -133,7 +133,7 @@ namespace Almefen.Infrastructure.Repositories
                 asset("Actif courant", "Clients nets", new[] { "41", "491" }, new[] { "419" });
                 // && binds tighter than ||, so the positive-balance test applies only to the 42–46
                 // accounts; 409, 495 and 496 are included at any sign.
-                add("Actif courant", "Autres débiteurs", d => sum(d, b => b.Code.StartsWith("409") || Prefix(b.Code,"495","496") || Prefix(b.Code, "42", "43", "44", "45", "46") && !Prefix(b.Code, "444", "445", "447", "448") && b.Balance > 0));
+                add("Actif courant", "Autres débiteurs", d => sum(d, b => b.Code.StartsWith("409") || Prefix(b.Code,"495","496") || Prefix(b.Code, "42", "43", "44", "45", "46") && !Prefix(b.Code, "444", "445", "447") && b.Balance > 0));
                 add("Actif courant", "Impôts et taxes — actif", d => sum(d, b => Prefix(b.Code, "444", "445", "447") && b.Balance > 0));
                 add("Actif courant", "Autres actifs courants", d => sum(d, b => b.Code.StartsWith("48") && b.Balance > 0));
                 asset("Actif courant", "Placements financiers courants nets", new[] { "50", "59" }, new[] { "509", "519" });
