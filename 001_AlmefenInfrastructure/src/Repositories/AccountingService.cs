@@ -169,8 +169,8 @@ namespace Almefen.Infrastructure.Repositories
         }
 
         /// <summary>
-        /// Brings each in-service asset that is not disposed or cancelled up to 31 December of
-        /// `year`, and returns how many received a new entry.
+        /// Brings each booked, in-service asset that is not disposed or cancelled up to 31 December
+        /// of `year`, and returns how many received a new entry.
         /// </summary>
         public int Depreciate(int year)
         {
@@ -179,7 +179,7 @@ namespace Almefen.Infrastructure.Repositories
             {
                 var count = 0;
                 foreach (var asset in AssetsCore(c, t).Where(a => a.InService.Year <= year && !a.DisposedAt.HasValue && !a.Cancelled))
-                    if (DepreciateAsset(c, t, asset, new DateTime(year, 12, 31)) != null) count++;
+                    if (N(c, t, "SELECT COUNT(*) FROM AccountingEntry WHERE Source=@p0 AND State='Posted' AND NOT EXISTS(SELECT 1 FROM AccountingEntry r WHERE r.ReversalOf=AccountingEntry.Id)", "AssetAcq:" + asset.Id) > 0 && DepreciateAsset(c, t, asset, new DateTime(year, 12, 31)) != null) count++;
                 return count;
             }, "ManageAccounting");
         }
