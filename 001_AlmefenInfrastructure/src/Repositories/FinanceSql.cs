@@ -47,7 +47,8 @@ namespace Almefen.Infrastructure.Repositories {
    // An update expects Revision already incremented and matches the stored row at Revision-1, e.g.
    // revision 5 updates the row saved at 4. If no row matches, FinanceConflict is thrown; an
    // insert copies last_insert_rowid into Id.
-   using(var cmd=SqliteCommands.Create(c,sql,t)){foreach(var p in ps)SqliteCommands.Add(cmd,"@"+p.Name,Encode(p,p.GetValue(item),decimals)); if(update){SqliteCommands.Add(cmd,"@id",item.Id);SqliteCommands.Add(cmd,"@revision",item.Revision-1);if(cmd.ExecuteNonQuery()!=1)throw new InvalidOperationException("FinanceConflict");} else item.Id=Convert.ToInt64(cmd.ExecuteScalar());}
+   PropertyInfo cd=ps.FirstOrDefault(p=>p.Name=="CurrencyDecimals"); int d=cd!=null?Convert.ToInt32(cd.GetValue(item)):decimals;
+   using(var cmd=SqliteCommands.Create(c,sql,t)){foreach(var p in ps)SqliteCommands.Add(cmd,"@"+p.Name,Encode(p,p.GetValue(item),d)); if(update){SqliteCommands.Add(cmd,"@id",item.Id);SqliteCommands.Add(cmd,"@revision",item.Revision-1);if(cmd.ExecuteNonQuery()!=1)throw new InvalidOperationException("FinanceConflict");} else item.Id=Convert.ToInt64(cmd.ExecuteScalar());}
   }
  }
 }
