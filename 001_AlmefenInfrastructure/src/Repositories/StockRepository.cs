@@ -615,10 +615,10 @@ namespace Almefen.Infrastructure.Repositories
                 // transfers both report StockAlreadyReversed.
                 if(transfer==null||transfer.State!=DocumentState.Validated)throw new InvalidOperationException("StockAlreadyReversed");
                 var old=Clone(transfer);
-                var movements=CatalogSql.Read<StockMovement>(c,t,"WHERE StockTransferId=@p0 AND ReversalOfId IS NULL ORDER BY Id",transferId);
+                var movements=CatalogSql.Read<StockMovement>(c,t,"WHERE StockTransferId=@p0 AND ReversalOfId IS NULL ORDER BY Id DESC",transferId);
                 if(movements.Count==0)throw new InvalidOperationException("StockTransferInvalid");
-                // Movements are reversed in id order, so stock returns to the source before it
-                // leaves the destination. Each reversal is keyed operationKey-originalId.
+                // Movements are reversed in descending id order, so stock leaves the destination
+                // before it returns to the source. Each reversal is keyed operationKey-originalId.
                 foreach(var original in movements)Compensate(c,t,original,operationKey+"-"+original.Id,userId,reason);
                 transfer.State=DocumentState.Cancelled;transfer.CancelledAt=DateTime.UtcNow;CatalogSql.Stamp(transfer,old);CatalogSql.Write(c,t,transfer,true);Audit(c,t,"StockTransfer",transfer.Id,"Cancel",old,new{transfer,reason},userId);return transfer.Id;
             });
