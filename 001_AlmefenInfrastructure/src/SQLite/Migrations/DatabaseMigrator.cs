@@ -179,9 +179,13 @@ namespace Almefen.Infrastructure.SQLite.Migrations
         {
             foreach (var migration in migrations.Where(value => value.Version <= current))
                 foreach (Match match in Regex.Matches(migration.Sql,
-                    "CREATE\\s+(?:UNIQUE\\s+)?(?<type>TABLE|INDEX|TRIGGER|VIEW)\\s+\"?(?<name>[A-Za-z_][A-Za-z0-9_]*)\"?\\s",
+                    "CREATE\\s+(?:UNIQUE\\s+)?(?<type>TABLE|INDEX|TRIGGER|VIEW)\\s+(?:IF\\s+NOT\\s+EXISTS\\s+)?\"?(?<name>[A-Za-z_][A-Za-z0-9_]*)\"?\\s",
                     RegexOptions.IgnoreCase))
                 {
+                    // An object that a later applied script drops or renames is no longer required.
+                    if (RemovedLater(migrations.Where(value => value.Version > migration.Version && value.Version <= current),
+                        match.Groups["type"].Value.ToLowerInvariant(), match.Groups["name"].Value))
+                        continue;
                     using (var command = SqliteCommands.Create(connection,
                         "SELECT COUNT(*) FROM sqlite_master WHERE type=@type AND name=@name;"))
                     {
@@ -193,6 +197,14 @@ namespace Almefen.Infrastructure.SQLite.Migrations
                             throw new DatabaseException("A required database object is missing; the database will not be modified.");
                     }
                 }
+        }
+
+        private static bool RemovedLater(IEnumerable<SqlMigration> later, string type, string name)
+        {
+            string quoted = "\"?" + Regex.Escape(name) + "\"?";
+            return later.Any(value =>
+                Regex.IsMatch(value.Sql, "DROP\\s+" + type + "\\s+(?:IF\\s+EXISTS\\s+)?" + quoted + "(?![A-Za-z0-9_])", RegexOptions.IgnoreCase)
+                || (type == "table" && Regex.IsMatch(value.Sql, "ALTER\\s+TABLE\\s+" + quoted + "\\s+RENAME\\s+TO\\s", RegexOptions.IgnoreCase)));
         }
     }
 }
