@@ -57,6 +57,7 @@ internal static class PartnerSmokeTest
                         ? "customer-information-light.png"
                         : "supplier-information-dark.png"));
             Require(await editor.SaveAsync(), "Partner save failed: " + editor.Status);
+            form.Close();
             var route = kind == PartnerKind.Customer
                 ? "customers/list"
                 : "suppliers/list";
