@@ -32,7 +32,7 @@ internal static class StockSmokeTest {
 		// Asks for 11 out of the 10 on hand, so with default settings the save has to fail; it is
 		// retried at -2, leaving 8.
 		var removal = await Operation(false, stock, logger, "UI-P01", main, -11M);
-		form = new StockOperationWindow { Owner = window, DataContext = removal }; form.Show();
+		form.Close(); form = new StockOperationWindow { Owner = window, DataContext = removal }; form.Show();
 		Require(!await removal.SaveAsync(), "Negative stock was allowed by default.");
 		await Capture(form, directory, "stock-insufficient-light.png"); removal.Lines[0].Quantity = "-2";
 		Require(await removal.SaveAsync(), "Stock removal failed.");
@@ -40,8 +40,8 @@ internal static class StockSmokeTest {
 		// the balance below.
 		var transfer = await Operation(true, stock, logger, "UI-P01", main, 3M);
 		transfer.SelectedDestination = transfer.Warehouses.Single(w => w.Id == second);
-		form = new StockOperationWindow { Owner = window, DataContext = transfer }; form.Show();
-		await Capture(form, directory, "stock-transfer-light.png"); Require(await transfer.SaveAsync(), "Transfer failed: " + transfer.Status);
+		form.Close(); form = new StockOperationWindow { Owner = window, DataContext = transfer }; form.Show();
+		await Capture(form, directory, "stock-transfer-light.png"); Require(await transfer.SaveAsync(), "Transfer failed: " + transfer.Status); form.Close();
 		shell.NavigateCommand.Execute("stock/overview");
 		var overview = (StockPageViewModel)shell.CurrentPage!;
 		await Wait(() => overview.IsBusy);
@@ -108,13 +108,13 @@ internal static class StockSmokeTest {
 		lot.Number = "000LOT01"; lot.ManufacturedOn = DateTime.Today.ToString("yyyy-MM-dd"); lot.ExpiresOn = "incorrect";
 		Require(!await lot.SaveAsync(), "Invalid lot date was accepted."); lot.ExpiresOn = DateTime.Today.AddMonths(6).ToString("yyyy-MM-dd");
 		var lotWindow = new StockTrackingWindow { Owner = window, DataContext = lot }; lotWindow.Show();
-		await Capture(lotWindow, directory, "stock-lot-dark.png"); Require(await lot.SaveAsync(), "Lot save failed: " + lot.Status);
+		await Capture(lotWindow, directory, "stock-lot-dark.png"); Require(await lot.SaveAsync(), "Lot save failed: " + lot.Status); lotWindow.Close();
 		var serial = new StockTrackingEditorViewModel(true, trackedVariant, null, stock, logger); await serial.LoadAsync();
 		// Attaches the serial to the lot just saved; the list holds exactly one entry with an Id.
 		serial.Number = "000SER01"; serial.SelectedLot = serial.Lots.Single(l => l.Id.HasValue);
 		serial.WarrantyUntil = DateTime.Today.AddYears(1).ToString("yyyy-MM-dd");
 		var serialWindow = new StockTrackingWindow { Owner = window, DataContext = serial }; serialWindow.Show();
-		await Capture(serialWindow, directory, "stock-serial-dark.png"); Require(await serial.SaveAsync(), "Serial save failed: " + serial.Status);
+		await Capture(serialWindow, directory, "stock-serial-dark.png"); Require(await serial.SaveAsync(), "Serial save failed: " + serial.Status); serialWindow.Close();
 		var serialIn = await Operation(false, stock, logger, "UI-ST01", main, 1M);
 		serialIn.Lines[0].SelectedSerial = serialIn.Lines[0].Serials.Single(s => s.Id.HasValue);
 		Require(await serialIn.SaveAsync(), "Serialized entry failed.");
