@@ -116,8 +116,11 @@ public sealed class AccountingPageViewModel : EnterprisePageViewModel
     /// All four drafts go into one snapshot, so unsaved edits on any tab block the post, reverse,
     /// book, dispose and close actions on every other tab.
     /// </summary>
-    private string Snapshot()=>Newtonsoft.Json.JsonConvert.SerializeObject(new{Draft,AccountDraft,AssetDraft,NotesDraft});
-    private void Capture(){Baseline=Snapshot();RaisePropertyChanged(nameof(IsDirty));}
+    private string Snapshot()=>string.Join("\n",Parts());
+    private string[]? parts;
+    private string[] Parts()=>new object?[]{Draft,AccountDraft,AssetDraft,NotesDraft}.Select(x=>Newtonsoft.Json.JsonConvert.SerializeObject(x)).ToArray();
+    private void Capture()=>Capture(null);
+    private void Capture(string[]? keep,params int[] which){var next=Parts();if(keep!=null)foreach(var i in which)next[i]=keep[i];parts=next;Baseline=string.Join("\n",next);RaisePropertyChanged(nameof(IsDirty));}
     /// <summary>
     /// A new entry starts with two lines, on accounts 530 and 700.
     /// </summary>
@@ -131,15 +134,15 @@ public sealed class AccountingPageViewModel : EnterprisePageViewModel
         // Clearing the selection through the backing field avoids the setter, which would check
         // CanReplace again and overwrite the new draft with a copy.
         NewAssetCommand=new RelayCommand(_=>{if(!CanReplace())return;AssetDraft=new();selectedAsset=null;RaisePropertyChanged(nameof(SelectedAsset));Capture();});
-        SaveAssetCommand=new RelayCommand(_=>Run(()=>{AssetDraft=service.SaveAsset(AssetDraft);selectedAsset=AssetDraft;Capture();Reload();}));
+        SaveAssetCommand=new RelayCommand(_=>Run(()=>{var kept=parts;AssetDraft=service.SaveAsset(AssetDraft);selectedAsset=AssetDraft;Capture();Reload();Capture(kept,0,1);}));
         // Booking and disposal act on the stored asset by Id, so an unsaved draft is refused.
         // Revision greater than zero means the asset has been saved at least once.
         BookAssetCommand=new RelayCommand(_=>Run(()=>{if(IsDirty)throw new InvalidOperationException("InventorySaveOrCancel");service.BookAsset(AssetDraft.Id);Reload();}),p=>AssetDraft?.Revision>0);
-        DepreciateCommand=new RelayCommand(_=>Run(()=>{service.Depreciate(Year);Reload();}));
+        DepreciateCommand=new RelayCommand(_=>Run(()=>{var kept=parts;service.Depreciate(Year);Reload();Capture(kept,0,1,2);}));
         // The asset's Revision is passed so the service can reject a stale copy. The draft is then
         // reloaded from the service so it shows the disposal date.
         DisposeAssetCommand=new RelayCommand(_=>Run(()=>{if(IsDirty)throw new InvalidOperationException("InventorySaveOrCancel");service.DisposeAsset(AssetDraft.Id,AssetDraft.Revision,DisposalDate!.Value,DisposalProceeds);AssetDraft=Copy(service.Assets().Single(a=>a.Id==AssetDraft.Id));Capture();Reload();}),p=>AssetDraft?.Revision>0&&!AssetDraft.DisposedAt.HasValue);
-        SaveNotesCommand=new RelayCommand(_=>Run(()=>{NotesDraft=service.SaveNotes(NotesDraft);Capture();Reload();}));
+        SaveNotesCommand=new RelayCommand(_=>Run(()=>{var kept=parts;NotesDraft=service.SaveNotes(NotesDraft);Capture();Reload();Capture(kept,0,1,2);}));
         SearchCommand=new RelayCommand(_=>{if(CanReplace())Run(Reload);});
         NewCommand=new RelayCommand(_=>{if(!CanReplace())return;selected=null;RaisePropertyChanged(nameof(Selected));Draft=NewEntry();Capture();});
         ResetCommand=new RelayCommand(_=>{
@@ -155,7 +158,7 @@ public sealed class AccountingPageViewModel : EnterprisePageViewModel
         AddLineCommand=new RelayCommand(_=>{Draft.Lines.Add(new(){Account="530"});Draft.Lines=Draft.Lines.ToList();RaisePropertyChanged(nameof(Draft));},_=>IsDraft&&Draft.Lines.Count<1000);
         RemoveLineCommand=new RelayCommand(_=>{Draft.Lines.Remove(SelectedLine!);Draft.Lines=Draft.Lines.ToList();RaisePropertyChanged(nameof(Draft));},_=>IsDraft&&SelectedLine!=null);
         NewAccountCommand=new RelayCommand(_=>{if(!CanReplace())return;AccountDraft=new();selectedAccount=null;RaisePropertyChanged(nameof(SelectedAccount));Capture();});
-        SaveAccountCommand=new RelayCommand(_=>Run(()=>{AccountDraft=service.SaveAccount(AccountDraft);selectedAccount=AccountDraft;Capture();Reload();}));
+        SaveAccountCommand=new RelayCommand(_=>Run(()=>{var kept=parts;AccountDraft=service.SaveAccount(AccountDraft);selectedAccount=AccountDraft;Capture();Reload();Capture(kept,0,2);}));
         // The CanReplace check sits inside Run. When it fails, the import is skipped with no
         // message.
         ImportCommand=new RelayCommand(_=>Run(()=>{if(!CanReplace())return;var count=service.ImportCommercial(From!.Value,Until!.Value);Reload();Status=Text.Get("AccountingImported")+" "+count;}));
