@@ -132,7 +132,7 @@ namespace Almefen.Desktop.ViewModels
             });
             // Snooze sends the revision the page last read, so the service can reject a stale
             // copy.
-            SnoozeCommand = new RelayCommand(p => Run(() => { service.Snooze(selected.Id, selected.Revision, DateTime.Now.AddMinutes(15)); Status = Text.Get("AgendaSnoozed"); }), _ => selected != null && !IsDirty);
+            SnoozeCommand = new RelayCommand(p => Run(() => { service.Snooze(selected.Id, selected.Revision, DateTime.Now.AddMinutes(15)); baseline = null; Reload(); Load(); Status = Text.Get("AgendaSnoozed"); }), _ => selected != null && !IsDirty);
             NewCommand = new RelayCommand(_ =>
             {
                 if (IsDirty) { Status = Text.Get("InventorySaveOrCancel"); return; }
@@ -216,8 +216,8 @@ namespace Almefen.Desktop.ViewModels
             Shared = selected?.Shared ?? Route.Id.EndsWith("/shared");
             AssigneeId = selected?.AssigneeId ?? 0;
             StartDate = selected?.Start?.Date;
-            StartTime = selected?.Start?.ToString("HH:mm") ?? "09:00";
-            DueTime = selected?.Due.ToString("HH:mm") ?? "17:00";
+            StartTime = selected?.Start?.ToString("HH:mm", CultureInfo.InvariantCulture) ?? "09:00";
+            DueTime = selected?.Due.ToString("HH:mm", CultureInfo.InvariantCulture) ?? "17:00";
             ReminderEnabled = selected?.ReminderAt != null;
             // The reminder lead is worked back from the same anchor Save uses, so a saved reminder
             // reloads with the same minute count.
