@@ -36,6 +36,7 @@ namespace Almefen.Desktop.ViewModels
         public ICommand PreviousCommand { get; }
         public ICommand NextCommand { get; }
         private int page = 1;
+        private int shownPage = 1;
 
         public PurchasePricesViewModel(NavigationRoute route, ISalesRepository sales, IStockRepository stock, IAppLogger logger)
             : base(route, sales, stock, logger)
@@ -62,9 +63,10 @@ namespace Almefen.Desktop.ViewModels
                 Rows.Clear();
                 foreach (PurchasePriceRecord row in loaded.Items) Rows.Add(row);
                 total = loaded.Total;
+                shownPage = page;
                 RaisePropertyChanged(nameof(PageLabel));
             }
-            catch (Exception ex) { Status = CatalogUi.Failure(Logger, ex); }
+            catch (Exception ex) { page = shownPage; Status = CatalogUi.Failure(Logger, ex); }
             finally { IsBusy = false; }
         }
     }
@@ -81,6 +83,7 @@ namespace Almefen.Desktop.ViewModels
         private readonly IAppLogger logger;
         private readonly IFeatureService features;
         private int page = 1;
+        private int shownPage = 1;
         private bool busy;
         private string status = "";
         private string from = "";
@@ -202,8 +205,8 @@ namespace Almefen.Desktop.ViewModels
             if (IsBusy) return;
             IsBusy = true;
             Status = "";
-            try { Apply(await Task.Run(() => repository.Run(Kind, filter, new PageRequest(page, 25)))); }
-            catch (Exception ex) { Status = CatalogUi.Failure(logger, ex); }
+            try { Apply(await Task.Run(() => repository.Run(Kind, filter, new PageRequest(page, 25)))); shownPage = page; }
+            catch (Exception ex) { page = shownPage; Status = CatalogUi.Failure(logger, ex); }
             finally { IsBusy = false; }
         }
 
