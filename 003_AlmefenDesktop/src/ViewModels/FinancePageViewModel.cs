@@ -197,7 +197,7 @@ public sealed class FinancePageViewModel : PageViewModel {
     /// <summary>
     /// Caches one operation key per serialized request, so a retried save with identical content
     /// sends the same key. Any changed field produces a different JSON text and so a fresh key. The
-    /// cache is never cleared while the page lives.
+    /// cache is cleared after each successful save.
     /// </summary>
     private string Key(object request) { string json = JsonConvert.SerializeObject(request); if (!keys.TryGetValue(json, out string value)) { value = StockInputText.Key(); keys.Add(json, value); } return value; }
     private void NotifyForm() { foreach (string name in new[] { "IsPaymentEditor", "IsNewPayment", "IsExpenseEditor", "IsLookupEditor", "IsOpenEditor", "IsCloseEditor", "HasAmount", "HasMethod", "HasSession", "IsManualEditor", "HasDateEntry", "HasReferenceEntry", "HasReasonEntry" }) RaisePropertyChanged(name); }
@@ -360,7 +360,7 @@ public sealed class FinancePageViewModel : PageViewModel {
             // IsEditing and IsBusy are cleared before the reload, because ReloadAsync returns
             // immediately while either flag is set. The saved status is written after the reload,
             // since the reload clears Status.
-            IsEditing = false; IsBusy = false; await ReloadAsync(); Status = Resources.Text.Get("FinSaved"); return true;
+            keys.Clear(); IsEditing = false; IsBusy = false; await ReloadAsync(); Status = Resources.Text.Get("FinSaved"); return true;
         } catch (Exception exception) { Status = CatalogUi.Failure(logger, exception); return false; } finally { IsBusy = false; }
     }
     private async Task LoadStatementAsync() {
