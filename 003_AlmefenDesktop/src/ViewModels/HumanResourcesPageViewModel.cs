@@ -35,7 +35,7 @@ public sealed class HumanResourcesPageViewModel : EnterprisePageViewModel
     /// is a deep copy, so edits never touch the listed row until saved; a payroll row also restores
     /// its input and shown calculation.
     /// </summary>
-    public object? Selected { get => selected; set { if (Loading) return; if (!CanReplace()) return; if (SetProperty(ref selected, value)) { Draft = value == null ? NewRecord() : CopyObject(value); if (Draft is PayrollRecord record && record.Input != null) { Input = Copy(record.Input); Calculation = Copy(record); RaisePropertyChanged(nameof(Input)); RaisePropertyChanged(nameof(Calculation)); } Capture(); } } }
+    public object? Selected { get => selected; set { if (Loading) return; if (!CanReplace()) return; if (SetProperty(ref selected, value)) { Draft = value == null ? NewRecord() : CopyObject(value); if (Draft is PayrollRecord record && record.Input != null) { Input = Copy(record.Input); Calculation = Copy(record); RaisePropertyChanged(nameof(Input)); RaisePropertyChanged(nameof(Calculation)); } else { Input = new(); Calculation = null; RaisePropertyChanged(nameof(Input)); RaisePropertyChanged(nameof(Calculation)); } Capture(); } } }
     public object? Draft { get => draft; private set => SetProperty(ref draft, value); }
     /// <summary>
     /// Deep copy through a JSON round trip using the runtime type, so only serializable state
@@ -100,7 +100,7 @@ public sealed class HumanResourcesPageViewModel : EnterprisePageViewModel
         NewCommand = new RelayCommand(_ => { if (!CanReplace()) return; selected = null; RaisePropertyChanged(nameof(Selected)); Draft = NewRecord(); Input = new(); Calculation = null; RaisePropertyChanged(nameof(Calculation)); RaisePropertyChanged(nameof(Input)); Capture(); });
         // Discards review edits as well as draft edits, restoring the payroll input from the
         // selected record.
-        ResetCommand = new RelayCommand(_ => { ResetReview(); Draft = selected == null ? NewRecord() : CopyObject(selected); if (Draft is PayrollRecord record && record.Input != null) { Input = Copy(record.Input); RaisePropertyChanged(nameof(Input)); } Capture(); });
+        ResetCommand = new RelayCommand(_ => { ResetReview(); Draft = selected == null ? NewRecord() : CopyObject(selected); if (Draft is PayrollRecord record && record.Input != null) { Input = Copy(record.Input); Calculation = Copy(record); RaisePropertyChanged(nameof(Input)); RaisePropertyChanged(nameof(Calculation)); } else { Input = new(); Calculation = null; RaisePropertyChanged(nameof(Input)); RaisePropertyChanged(nameof(Calculation)); } Capture(); });
         SearchCommand = new RelayCommand(_ => { if (CanReplace()) Run(Reload); });
         SaveCommand = new RelayCommand(_ => Run(() =>
         {
