@@ -103,6 +103,7 @@ public sealed class SalesConversionViewModel : ViewModelBase
             SelectedWarehouse = Warehouses.FirstOrDefault(w => w.Id == source.WarehouseId)
                 ?? Warehouses.FirstOrDefault();
             DateInput = data.defaults.DocumentDate.ToString("yyyy-MM-dd");
+            Rows.Clear();
             foreach(var line in source.Lines)
             {
                 var tracking = new StockInputLineViewModel(stock, logger, data.options.Variants);
