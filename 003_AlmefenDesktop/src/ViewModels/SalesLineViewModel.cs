@@ -47,7 +47,12 @@ public sealed class SalesLineViewModel : ViewModelBase
         int current = ++generation;
         var variant = Tracking.SelectedVariant;
         var unit = Tracking.SelectedUnit;
-        if(variant is null || unit is null || Tracking.IsBusy || restoring) return;
+        if(variant is null || unit is null || Tracking.IsBusy || restoring)
+        {
+            IsBusy = false;
+            System.Windows.Input.CommandManager.InvalidateRequerySuggested();
+            return;
+        }
         IsBusy = true; Status = "";
         try
         {
@@ -74,6 +79,8 @@ public sealed class SalesLineViewModel : ViewModelBase
         // Reload and unit change would otherwise trigger a catalogue lookup replacing the stored
         // price and tax.
         restoring = true;
+        ++generation;
+        IsBusy = false;
         try
         {
             Tracking.SelectedVariant = Tracking.Variants.FirstOrDefault(v => v.Id == line.ProductVariantId);
