@@ -195,7 +195,7 @@ public sealed class SecurityPageViewModel : PageViewModel
             SecurityAccess.Invalidate(); Clear(); Status = Text.Get("SecuritySaved"); return true;
         }
         catch (Exception failure) { Status = CatalogUi.Failure(logger, failure); return false; }
-        finally { loading = true; NewPassword = ""; loading = false; IsBusy = false; if (!dirty) await ReloadAsync(); }
+        finally { loading = true; NewPassword = ""; loading = false; IsBusy = false; if (!dirty) { string shown = Status; await ReloadAsync(); if (string.IsNullOrEmpty(Status)) Status = shown; } }
     }
 
     private async void ExecuteSearch(object parameter) { page = 1; await ReloadAsync(); }
