@@ -77,6 +77,7 @@ namespace Almefen.Desktop.ViewModels
         private readonly ISalesDialogs dialogs;
         private long total;
         private int page = 1;
+        private int shownPage = 1;
         private SalesDisplay selected;
 
         public SalesKind Kind { get; }
@@ -171,9 +172,10 @@ namespace Almefen.Desktop.ViewModels
                 // otherwise it becomes null.
                 Selected = Rows.FirstOrDefault(r => r.Document.Id == id);
                 total = loaded.list.Total;
+                shownPage = page;
                 RaisePropertyChanged(nameof(PageLabel));
             }
-            catch (Exception error) { Status = CatalogUi.Failure(Logger, error); }
+            catch (Exception error) { page = shownPage; Status = CatalogUi.Failure(Logger, error); }
             finally { IsBusy = false; }
         }
         private async Task ConvertAsync(bool returned)

@@ -40,6 +40,7 @@ public sealed class SecurityPageViewModel : PageViewModel
     private readonly ISecurityService security;
     private readonly IAppLogger logger;
     private int page;
+    private int shownPage = 1;
     private long total;
     private bool busy;
     private bool dirty;
@@ -135,9 +136,9 @@ public sealed class SecurityPageViewModel : PageViewModel
                 var result = await Task.Run(() => security.Audit(new AuditFilter { From = from, Until = until, Query = Query }, new PageRequest(page, 25)));
                 AuditRows = result.Items; total = result.Total;
             }
-            Status = ""; RaisePropertyChanged(nameof(Users)); RaisePropertyChanged(nameof(Roles)); RaisePropertyChanged(nameof(AuditRows)); RaisePropertyChanged(nameof(PageLabel));
+            shownPage = page; Status = ""; RaisePropertyChanged(nameof(Users)); RaisePropertyChanged(nameof(Roles)); RaisePropertyChanged(nameof(AuditRows)); RaisePropertyChanged(nameof(PageLabel));
         }
-        catch (Exception failure) { Status = CatalogUi.Failure(logger, failure); }
+        catch (Exception failure) { page = shownPage; Status = CatalogUi.Failure(logger, failure); }
         finally { IsBusy = false; }
     }
 
