@@ -59,13 +59,13 @@ namespace Almefen.Infrastructure.Repositories
                     SqliteCommands.Add(insert, "@unit", product.UnitId);
                     // The scale of 6 here must match the 6 passed to FixedPoint.Decode in Number,
                     // or stored values would read back at the wrong magnitude.
-                    SqliteCommands.Add(insert, "@purchase", FixedPoint.EncodeExact(product.PurchasePrice, 6));
-                    SqliteCommands.Add(insert, "@sale", FixedPoint.EncodeExact(product.SalePrice, 6));
-                    SqliteCommands.Add(insert, "@tax", FixedPoint.EncodeExact(product.TaxRate, 6));
-                    SqliteCommands.Add(insert, "@min", FixedPoint.EncodeExact(product.MinimumStock, 6));
+                    SqliteCommands.Add(insert, "@purchase", FixedPoint.EncodeExact(product.PurchasePrice, FixedPoint.PriceDecimals));
+                    SqliteCommands.Add(insert, "@sale", FixedPoint.EncodeExact(product.SalePrice, FixedPoint.PriceDecimals));
+                    SqliteCommands.Add(insert, "@tax", FixedPoint.EncodeExact(product.TaxRate, FixedPoint.RateDecimals));
+                    SqliteCommands.Add(insert, "@min", FixedPoint.EncodeExact(product.MinimumStock, FixedPoint.QuantityDecimals));
                     // The cast to object gives the conditional a common type; an absent maximum is
                     // bound as null so the column stays NULL, which Read checks before decoding.
-                    SqliteCommands.Add(insert, "@max", product.MaximumStock.HasValue ? (object)FixedPoint.EncodeExact(product.MaximumStock.Value, 6) : null);
+                    SqliteCommands.Add(insert, "@max", product.MaximumStock.HasValue ? (object)FixedPoint.EncodeExact(product.MaximumStock.Value, FixedPoint.QuantityDecimals) : null);
                     SqliteCommands.Add(insert, "@location", product.Location);
                     SqliteCommands.Add(insert, "@notes", product.Notes);
                     // Flags are stored as 0 or 1; Read treats only the value 1 as true.

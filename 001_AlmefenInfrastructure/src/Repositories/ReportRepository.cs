@@ -53,7 +53,7 @@ public sealed class ReportRepository : IReportRepository
         {
             // Both inputs are micros, so a cost of 2.5 arrives as 2500000 and a quantity of 3 as
             // 3000000, and the product is 7.5.
-            decimal cost = FixedPoint.Decode(Convert.ToInt64(args[0]), 6), quantity = FixedPoint.Decode(Convert.ToInt64(args[1]), 6);
+            decimal cost = FixedPoint.Decode(Convert.ToInt64(args[0]), FixedPoint.PriceDecimals), quantity = FixedPoint.Decode(Convert.ToInt64(args[1]), FixedPoint.QuantityDecimals);
             int scale = Convert.ToInt32(args[2]);
             // Rounds away from zero at the requested scale, so 0.125 at scale 2 becomes 0.13 and
             // -0.125 becomes -0.13. Lines applies the credit-note sign outside this call, so a

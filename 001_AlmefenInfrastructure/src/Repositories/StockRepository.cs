@@ -278,11 +278,11 @@ namespace Almefen.Infrastructure.Repositories
                     using(var r=cmd.ExecuteReader())while(r.Read())
                     {
                         var expires=r["ExpiresOn"]==DBNull.Value?(DateTime?)null:DateTime.ParseExact(Convert.ToString(r["ExpiresOn"]),"yyyy-MM-dd",CultureInfo.InvariantCulture);
-                        var qty=FixedPoint.Decode(Convert.ToInt64(r["QuantityMicros"]),6);
+                        var qty=FixedPoint.Decode(Convert.ToInt64(r["QuantityMicros"]),FixedPoint.QuantityDecimals);
                         rows.Add(new StockBalanceRow{ProductVariantId=Convert.ToInt64(r["ProductVariantId"]),Reference=Convert.ToString(r["Reference"]),Designation=Convert.ToString(r["Designation"]),
                             WarehouseId=Convert.ToInt64(r["WarehouseId"]),Warehouse=Convert.ToString(r["Warehouse"]),Unit=Convert.ToString(r["Unit"]),
                             LotId=r["LotId"]==DBNull.Value?(long?)null:Convert.ToInt64(r["LotId"]),Lot=Convert.ToString(r["Lot"]),ExpiresOn=expires,Quantity=qty,
-                            Minimum=FixedPoint.Decode(Convert.ToInt64(r["MinimumStockMicros"]),6),CatalogUnitCost=FixedPoint.Decode(Convert.ToInt64(r["PurchasePriceMicros"]),6),
+                            Minimum=FixedPoint.Decode(Convert.ToInt64(r["MinimumStockMicros"]),FixedPoint.QuantityDecimals),CatalogUnitCost=FixedPoint.Decode(Convert.ToInt64(r["PurchasePriceMicros"]),FixedPoint.PriceDecimals),
                             IsLow=Convert.ToInt64(r["VariantQuantity"])<=0||Convert.ToInt64(r["VariantQuantity"])<Convert.ToInt64(r["MinimumStockMicros"]),
                             IsExpired=qty>0&&expires.HasValue&&expires.Value<DateTime.ParseExact(today,"yyyy-MM-dd",CultureInfo.InvariantCulture)});
                     }
@@ -333,7 +333,7 @@ namespace Almefen.Infrastructure.Repositories
         /// </summary>
         public StockOptions Options(){using(var c=factory.Open(true,false))using(var t=c.BeginTransaction(System.Data.IsolationLevel.ReadCommitted)){
                 var variants=new List<StockChoice>();var users=new List<StockChoice>();
-                using(var cmd=SqliteCommands.Create(c,"SELECT v.Id,v.Reference,v.Designation,p.UnitId,p.TracksLots,p.TracksSerialNumbers,p.PurchasePriceMicros FROM ProductVariant v JOIN Product p ON p.Id=v.ProductId WHERE v.IsArchived=0 AND p.IsArchived=0 ORDER BY v.Reference COLLATE NOCASE,v.Id",t))using(var r=cmd.ExecuteReader())while(r.Read())variants.Add(new StockChoice{Id=Convert.ToInt64(r["Id"]),Name=Convert.ToString(r["Reference"])+" · "+Convert.ToString(r["Designation"]),UnitId=Convert.ToInt64(r["UnitId"]),TracksLots=Convert.ToInt32(r["TracksLots"])!=0,TracksSerials=Convert.ToInt32(r["TracksSerialNumbers"])!=0,PurchasePrice=FixedPoint.Decode(Convert.ToInt64(r["PurchasePriceMicros"]),6)});
+                using(var cmd=SqliteCommands.Create(c,"SELECT v.Id,v.Reference,v.Designation,p.UnitId,p.TracksLots,p.TracksSerialNumbers,p.PurchasePriceMicros FROM ProductVariant v JOIN Product p ON p.Id=v.ProductId WHERE v.IsArchived=0 AND p.IsArchived=0 ORDER BY v.Reference COLLATE NOCASE,v.Id",t))using(var r=cmd.ExecuteReader())while(r.Read())variants.Add(new StockChoice{Id=Convert.ToInt64(r["Id"]),Name=Convert.ToString(r["Reference"])+" · "+Convert.ToString(r["Designation"]),UnitId=Convert.ToInt64(r["UnitId"]),TracksLots=Convert.ToInt32(r["TracksLots"])!=0,TracksSerials=Convert.ToInt32(r["TracksSerialNumbers"])!=0,PurchasePrice=FixedPoint.Decode(Convert.ToInt64(r["PurchasePriceMicros"]),FixedPoint.PriceDecimals)});
                 using(var cmd=SqliteCommands.Create(c,"SELECT Id,Username,DisplayName FROM User WHERE IsActive=1 ORDER BY Username COLLATE NOCASE,Id",t))using(var r=cmd.ExecuteReader())while(r.Read())users.Add(new StockChoice{Id=Convert.ToInt64(r["Id"]),Name=Convert.ToString(r["DisplayName"])+" ("+Convert.ToString(r["Username"])+")"});
                 // Unlike Warehouses(), this list leaves out archived warehouses.
                 var o=new StockOptions{Warehouses=CatalogSql.Read<Warehouse>(c,t,"WHERE IsArchived=0 ORDER BY IsDefault DESC,Code COLLATE NOCASE,Id").AsReadOnly(),Variants=variants.AsReadOnly(),Users=users.AsReadOnly()};o.Units=CatalogSql.Read<Unit>(c,t,"WHERE IsArchived=0 ORDER BY Code COLLATE NOCASE,Id").Select(u=>new CatalogLookup{Id=u.Id,Code=u.Code,Name=u.Name,QuantityDecimals=u.QuantityDecimals}).ToList().AsReadOnly();

@@ -25,7 +25,7 @@ namespace Almefen.Domain.BusinessRules
             }
             if (!Regex.IsMatch(company.Currency ?? "", "^[A-Z]{3}$") || company.CurrencyDecimals < 0 || company.CurrencyDecimals > 6) throw new ArgumentException("Currency");
             if (company.DefaultTaxRate < 0 || company.DefaultTaxRate > 100) throw new ArgumentException("DefaultTaxRate");
-            try { Almefen.Domain.ValueObjects.FixedPoint.EncodeExact(company.DefaultTaxRate, 6); } catch (ArgumentException) { throw new ArgumentException("DefaultTaxRate"); }
+            try { Almefen.Domain.ValueObjects.FixedPoint.EncodeExact(company.DefaultTaxRate, Almefen.Domain.ValueObjects.FixedPoint.RateDecimals); } catch (ArgumentException) { throw new ArgumentException("DefaultTaxRate"); }
             if (ActivityProfiles.Find(company.ActivityProfile) == null) throw new ArgumentException("ActivityProfile");
             // The address must parse and match its parsed Address exactly, so display-name forms
             // and padded values are rejected.

@@ -27,11 +27,11 @@ namespace Almefen.Domain.BusinessRules
             if (product.PurchasePrice < 0 || product.SalePrice < 0 || product.TaxRate < 0 || product.TaxRate > 100 || product.MinimumStock < 0 || product.MaximumStock < product.MinimumStock || (product.TracksExpiration && !product.TracksLots))
                 throw new ArgumentException("Product prices, tax, stock limits or tracking options are invalid.", "product");
             // These throw if a value cannot be held exactly at 6 decimals.
-            FixedPoint.EncodeExact(product.PurchasePrice, 6);
-            FixedPoint.EncodeExact(product.SalePrice, 6);
-            FixedPoint.EncodeExact(product.TaxRate, 6);
-            FixedPoint.EncodeExact(product.MinimumStock, 6);
-            if (product.MaximumStock != null) FixedPoint.EncodeExact(product.MaximumStock.Value, 6);
+            FixedPoint.EncodeExact(product.PurchasePrice, FixedPoint.PriceDecimals);
+            FixedPoint.EncodeExact(product.SalePrice, FixedPoint.PriceDecimals);
+            FixedPoint.EncodeExact(product.TaxRate, FixedPoint.RateDecimals);
+            FixedPoint.EncodeExact(product.MinimumStock, FixedPoint.QuantityDecimals);
+            if (product.MaximumStock != null) FixedPoint.EncodeExact(product.MaximumStock.Value, FixedPoint.QuantityDecimals);
         }
     }
 }

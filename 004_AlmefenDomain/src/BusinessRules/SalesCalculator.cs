@@ -29,7 +29,7 @@ namespace Almefen.Domain.BusinessRules
         public static void Rate(decimal value)
         {
             if (value < 0 || value > 100) throw new ArgumentException("SalesRateInvalid");
-            FixedPoint.EncodeExact(value, 6);
+            FixedPoint.EncodeExact(value, FixedPoint.RateDecimals);
         }
 
         public static void Calculate(IList<SalesCalculationLine> lines, decimal globalRate, int decimals)
@@ -43,8 +43,8 @@ namespace Almefen.Domain.BusinessRules
             {
                 if (line == null || line.Quantity <= 0 || line.Quantity > 1000000000m || line.UnitPrice < 0 || line.UnitPrice > 1000000000m)
                     throw new ArgumentException("SalesLineInvalid");
-                FixedPoint.EncodeExact(line.Quantity, 6);
-                FixedPoint.EncodeExact(line.UnitPrice, 6);
+                FixedPoint.EncodeExact(line.Quantity, FixedPoint.QuantityDecimals);
+                FixedPoint.EncodeExact(line.UnitPrice, FixedPoint.PriceDecimals);
                 Rate(line.DiscountRate);
                 Rate(line.TaxRate);
                 line.Subtotal = Round(line.Quantity * line.UnitPrice, decimals);

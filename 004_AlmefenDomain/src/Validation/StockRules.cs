@@ -25,7 +25,7 @@ public static class StockRules
         if (cost < 0m || cost > 1000000000m) throw new ArgumentException("StockCostInvalid");
         // Only ArgumentException is caught here; the range check above keeps the scaled value
         // within long, so no overflow is expected.
-        try { FixedPoint.EncodeExact(cost, 6); }
+        try { FixedPoint.EncodeExact(cost, FixedPoint.PriceDecimals); }
         catch (ArgumentException) { throw new ArgumentException("StockCostInvalid"); }
     }
 
