@@ -158,9 +158,8 @@ public sealed class ReportPaginator : DocumentPaginator, IDocumentPaginatorSourc
     {
         this.snapshot = snapshot;
         this.info = info;
-        // The page count is fixed once here from a one-row read of the total; 15 and 16 match
-        // RowsPerPage.
-        count = (int)Math.Max(1, (snapshot.Read(new PageRequest(1, 1)).Rows.Total + 15) / 16);
+        // The page count is fixed once here from a one-row read of the total.
+        count = (int)Math.Max(1, (snapshot.Read(new PageRequest(1, 1)).Rows.Total + Reports.ReportDocumentRenderer.RowsPerPage - 1) / Reports.ReportDocumentRenderer.RowsPerPage);
     }
     public DocumentPaginator DocumentPaginator => this;
     public override bool IsPageCountValid => true;
@@ -176,7 +175,7 @@ public sealed class ReportPaginator : DocumentPaginator, IDocumentPaginatorSourc
     {
         // Page numbers here are zero-based while snapshot pages and the footer are one-based.
         if (pageNumber < 0 || pageNumber >= count) return DocumentPage.Missing;
-        var result = snapshot.Read(new PageRequest(pageNumber + 1, 16));
+        var result = snapshot.Read(new PageRequest(pageNumber + 1, Reports.ReportDocumentRenderer.RowsPerPage));
         return new DocumentPage(Reports.ReportDocumentRenderer.Draw(result, info, pageNumber + 1),
                 PageSize, new Rect(new Point(), PageSize), new Rect(new Point(), PageSize));
     }
