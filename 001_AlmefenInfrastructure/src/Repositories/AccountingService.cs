@@ -129,14 +129,16 @@ namespace Almefen.Infrastructure.Repositories
             return Convert.ToInt64(CatalogSql.Scalar(c, t, "SELECT COALESCE(SUM(l.Credit-l.Debit),0) FROM AccountingLine l JOIN AccountingEntry e ON e.Id=l.EntryId LEFT JOIN AccountingEntry original ON original.Id=e.ReversalOf WHERE e.State='Posted' AND l.Account=@p0 AND (e.Source LIKE @p1 OR original.Source LIKE @p1)", asset.DepreciationAccount, "AssetDep:" + asset.Id + ":%")) / 100m;
         }
 
+        /// <summary>A posted acquisition entry that has not been reversed books the asset.</summary>
+        static bool Booked(System.Data.SQLite.SQLiteConnection c, System.Data.SQLite.SQLiteTransaction t, FixedAssetRecord asset) => N(c, t, "SELECT COUNT(*) FROM AccountingEntry WHERE Source=@p0 AND State='Posted' AND NOT EXISTS(SELECT 1 FROM AccountingEntry r WHERE r.ReversalOf=AccountingEntry.Id)", "AssetAcq:" + asset.Id) > 0;
+
         /// <summary>
         /// Posts one catch-up depreciation entry covering the period from InService up to `until`,
         /// or returns null when nothing is due.
         /// </summary>
         long? DepreciateAsset(System.Data.SQLite.SQLiteConnection c, System.Data.SQLite.SQLiteTransaction t, FixedAssetRecord asset, DateTime until)
         {
-            // Requires a posted acquisition entry that has not been reversed.
-            if (N(c, t, "SELECT COUNT(*) FROM AccountingEntry WHERE Source=@p0 AND State='Posted' AND NOT EXISTS(SELECT 1 FROM AccountingEntry r WHERE r.ReversalOf=AccountingEntry.Id)", "AssetAcq:" + asset.Id) == 0) throw new InvalidOperationException("AccountingAssetNotBooked");
+            if (!Booked(c, t, asset)) throw new InvalidOperationException("AccountingAssetNotBooked");
             // Refuses to post when any depreciation entry for the asset is dated after `until`, so
             // that entries go forward in date order.
             if (N(c, t, "SELECT COUNT(*) FROM AccountingEntry WHERE Source LIKE @p0 AND Date>@p1", "AssetDep:" + asset.Id + ":%", Date(until)) > 0) throw new InvalidOperationException("AccountingAssetDateOrder");
@@ -179,7 +181,7 @@ namespace Almefen.Infrastructure.Repositories
             {
                 var count = 0;
                 foreach (var asset in AssetsCore(c, t).Where(a => a.InService.Year <= year && !a.DisposedAt.HasValue && !a.Cancelled))
-                    if (N(c, t, "SELECT COUNT(*) FROM AccountingEntry WHERE Source=@p0 AND State='Posted' AND NOT EXISTS(SELECT 1 FROM AccountingEntry r WHERE r.ReversalOf=AccountingEntry.Id)", "AssetAcq:" + asset.Id) > 0 && DepreciateAsset(c, t, asset, new DateTime(year, 12, 31)) != null) count++;
+                    if (Booked(c, t, asset) && DepreciateAsset(c, t, asset, new DateTime(year, 12, 31)) != null) count++;
                 return count;
             }, "ManageAccounting");
         }
