@@ -3,6 +3,7 @@ using System.Linq;
 using Almefen.Application.Contracts;
 using Almefen.Application.DTO;
 using Almefen.Domain.Entities;
+using Almefen.Domain.Enums;
 using Almefen.Infrastructure.Repositories;
 using Xunit;
 
@@ -27,6 +28,13 @@ public class CatalogTests
         Assert.Single(saved.Variants, v => v.Variant.IsBase && v.Variant.Reference == "P-001");
         Assert.Equal(19.125m, catalog.Get(saved.Product.Id).Product.SalePrice);
         Assert.Equal(1, catalog.Search(new CatalogFilter { Query = "P-001" }, new PageRequest(1, 50)).Total);
+        // An attribute removed from every product leaves its definition free to archive.
+        var colour = catalog.SaveLookup(CatalogLookupKind.AttributeDefinition, new CatalogLookup { Code = "COULEUR", Name = "Couleur", DataType = AttributeDataType.Text });
+        saved.Attributes.Add(new AttributeEntry { DefinitionId = colour.Id, Value = "Rouge" });
+        saved = catalog.Save(saved); saved = catalog.Save(saved);
+        saved.Attributes.Clear(); catalog.Save(saved);
+        colour.IsArchived = true;
+        Assert.True(catalog.SaveLookup(CatalogLookupKind.AttributeDefinition, colour).IsArchived);
     }
 
     [Fact]

@@ -157,9 +157,9 @@ namespace Almefen.Infrastructure.Repositories
             WriteAttributes(c,t,"ProductAttribute","ProductId",draft.Product.Id,draft.Attributes); Audit(c,t,"Product",draft.Product.Id,previous,draft);
         }
         private static void WriteAttributes(SQLiteConnection c,SQLiteTransaction t,string table,string column,long owner,List<AttributeEntry> entries) {
-            // Only the link rows are deleted here. New value rows are inserted for each entry
-            // below.
-            CatalogSql.Execute(c,t,"DELETE FROM "+table+" WHERE "+column+"=@p0;",owner);
+            // The owner's value rows and their link rows are deleted here. New value rows are
+            // inserted for each entry below.
+            CatalogSql.Execute(c,t,"DELETE FROM AttributeValue WHERE Id IN(SELECT AttributeValueId FROM "+table+" WHERE "+column+"=@p0); DELETE FROM "+table+" WHERE "+column+"=@p0;",owner);
             // Each entry is parsed again against its definition to build the typed value row. The
             // link row then reuses that value's CreatedAt for both timestamps.
             foreach(var e in entries){var d=CatalogSql.Read<AttributeDefinition>(c,t,"WHERE Id=@p0;",e.DefinitionId).Single();var v=ParseAttribute(d,e.Value);CatalogSql.Stamp(v);CatalogSql.Write(c,t,v,false);CatalogSql.Execute(c,t,"INSERT INTO "+table+"("+column+",AttributeDefinitionId,AttributeValueId,CreatedAt,UpdatedAt) VALUES(@p0,@p1,@p2,@p3,@p3);",owner,d.Id,v.Id,SqliteCommands.Utc(v.CreatedAt));}
