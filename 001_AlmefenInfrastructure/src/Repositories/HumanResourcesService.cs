@@ -159,7 +159,7 @@ public PayrollRecord Calculate(PayrollInput value){ReadRight();security.Demand("
 /// Only the Input is used; amounts sent by the client are discarded and recomputed inside the
 /// transaction. Id and Revision are carried over so Save can detect conflicts.
 /// </summary>
-public PayrollRecord SavePayroll(PayrollRecord value){if(value==null||value.State!="Draft"||value.CorrectionOf!=null)throw new ArgumentException("PayrollInvalid");return Write("ManagePayroll",(c,t)=>{var calculated=CalculateCore(c,t,value.Input);calculated.Id=value.Id;calculated.Revision=value.Revision;return Save(c,t,"Payroll",calculated);});}
+public PayrollRecord SavePayroll(PayrollRecord value){if(value==null||value.State!="Draft"||value.CorrectionOf!=null)throw new ArgumentException("PayrollInvalid");return Write("ManagePayroll",(c,t)=>{if(Read<PayrollRecord>(c,t,"Payroll").Any(p=>p.Id==value.Id&&p.State!="Draft"))throw new InvalidOperationException("EnterpriseConflict");var calculated=CalculateCore(c,t,value.Input);calculated.Id=value.Id;calculated.Revision=value.Revision;return Save(c,t,"Payroll",calculated);});}
 /// <summary>
 /// Recomputes from the stored input against current contracts and rules. An approval row must exist
 /// for that exact rule id and revision, so editing a rule, which bumps its revision, needs a new
